@@ -7,14 +7,14 @@ public static class AccessPolicy
     public static IReadOnlySet<Guid> VisibleDepartmentIds(PlannerData data, Employee viewer)
     {
         var role = RoleOf(viewer);
-        // Admin and Director see every department.
-        if (role is EmployeeRole.Admin or EmployeeRole.Director)
+        // DeputyDirector and Director see every department.
+        if (role is EmployeeRole.DeputyDirector or EmployeeRole.Director)
             return data.Departments.Select(d => d.Id).ToHashSet();
 
         // Every role sees its own department, including a null role or any other role.
         var ids = new HashSet<Guid> { viewer.DepartmentId };
-        // Employee and Supervisor additionally see every descendant department.
-        if (role is EmployeeRole.Employee or EmployeeRole.Supervisor)
+        // BureauManager and DepartmentManager additionally see every descendant department.
+        if (role is EmployeeRole.BureauManager or EmployeeRole.DepartmentManager)
         {
             var queue = new Queue<Guid>(); queue.Enqueue(viewer.DepartmentId);
             while (queue.Count > 0)
@@ -35,13 +35,13 @@ public static class AccessPolicy
     public static bool CanManageEmployees(PlannerData data, Employee viewer, Guid departmentId)
     {
         var role = RoleOf(viewer);
-        // && binds tighter than ||, so the visibility check applies only to Employee and
-        // Supervisor.
-        return role is EmployeeRole.Admin or EmployeeRole.Director ||
-               (role is EmployeeRole.Employee or EmployeeRole.Supervisor && VisibleDepartmentIds(data, viewer).Contains(departmentId));
+        // && binds tighter than ||, so the visibility check applies only to BureauManager and
+        // DepartmentManager.
+        return role is EmployeeRole.DeputyDirector or EmployeeRole.Director ||
+               (role is EmployeeRole.BureauManager or EmployeeRole.DepartmentManager && VisibleDepartmentIds(data, viewer).Contains(departmentId));
     }
 
-    public static bool CanManageDepartments(Employee viewer) => RoleOf(viewer) is EmployeeRole.Admin or EmployeeRole.Director;
+    public static bool CanManageDepartments(Employee viewer) => RoleOf(viewer) is EmployeeRole.DeputyDirector or EmployeeRole.Director;
 
     /// <summary>
     /// People may always edit their own vacations, whatever their role.

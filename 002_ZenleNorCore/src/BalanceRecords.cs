@@ -11,7 +11,7 @@ public static class BalanceRecords
         Validate(data);
         // Days may be negative to reduce the balance, but never zero; a work year, when given,
         // must belong to the same employee.
-        if (!data.Employees.Any(p => p.Id == personId) || workYearId.HasValue && !data.WorkYears.Any(y => y.Id == workYearId.Value && y.PersonId == personId) || actorId.HasValue && !data.Employees.Any(p => p.Id == actorId.Value) || type is not (LeaveType.Annual or LeaveType.Another) || days == 0 || string.IsNullOrWhiteSpace(reason))
+        if (!data.Employees.Any(p => p.Id == personId) || workYearId.HasValue && !data.WorkYears.Any(y => y.Id == workYearId.Value && y.PersonId == personId) || actorId.HasValue && !data.Employees.Any(p => p.Id == actorId.Value) || type is not (LeaveType.Annual or LeaveType.Additional) || days == 0 || string.IsNullOrWhiteSpace(reason))
             throw new InvalidDataException("Укажите сотрудника, рабочий год, тип, дни и причину корректировки.");
         var item = new BalanceAdjustment { PersonId = personId, WorkYearId = workYearId, Type = type, Days = days, Reason = reason.Trim(), ActorId = actorId };
         data.BalanceAdjustments.Add(item);
@@ -44,11 +44,11 @@ public static class BalanceRecords
             for (var i = 1; i < dates.Length; i++) if (dates[i].From <= dates[i - 1].To) throw new InvalidDataException("Рабочие годы пересекаются.");
         }
         var years = data.WorkYears.ToDictionary(y => y.Id);
-        if (data.BalanceAdjustments.Any(a => !people.Contains(a.PersonId) || a.Days == 0 || a.Type is not (LeaveType.Annual or LeaveType.Another) || string.IsNullOrWhiteSpace(a.Reason) || a.WorkYearId is { } y && (!years.TryGetValue(y, out var year) || year.PersonId != a.PersonId))) throw new InvalidDataException("Некорректная корректировка остатка.");
+        if (data.BalanceAdjustments.Any(a => !people.Contains(a.PersonId) || a.Days == 0 || a.Type is not (LeaveType.Annual or LeaveType.Additional) || string.IsNullOrWhiteSpace(a.Reason) || a.WorkYearId is { } y && (!years.TryGetValue(y, out var year) || year.PersonId != a.PersonId))) throw new InvalidDataException("Некорректная корректировка остатка.");
         var vacations = data.Vacations.ToDictionary(v => v.Id);
-        // Allocations may only point at non-archived annual or other-type vacations of the same
+        // Allocations may only point at non-archived annual or additional vacations of the same
         // person as the work year.
-        if (data.LeaveAllocations.Any(a => a.Days <= 0 || !years.TryGetValue(a.WorkYearId, out var year) || !vacations.TryGetValue(a.VacationId, out var vacation) || vacation.PersonId != year.PersonId || vacation.IsArchived || vacation.Type is not (LeaveType.Annual or LeaveType.Another))) throw new InvalidDataException("Некорректное распределение отпуска по рабочим годам.");
+        if (data.LeaveAllocations.Any(a => a.Days <= 0 || !years.TryGetValue(a.WorkYearId, out var year) || !vacations.TryGetValue(a.VacationId, out var vacation) || vacation.PersonId != year.PersonId || vacation.IsArchived || vacation.Type is not (LeaveType.Annual or LeaveType.Additional))) throw new InvalidDataException("Некорректное распределение отпуска по рабочим годам.");
         // The sum is taken in long so many large allocations cannot overflow; a vacation from the
         // 1st to the 3rd allows at most 3 days.
         foreach (var group in data.LeaveAllocations.GroupBy(a => a.VacationId))

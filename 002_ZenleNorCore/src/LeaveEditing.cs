@@ -78,8 +78,8 @@ public static class LeaveEditing
     // по остатку после плана, посчитанному без самого отпуска.
     public static void AllocateOldestFirst(PlannerData data, Employee person, Vacation leave)
     {
-        // Only live annual or additional-keeps-annual leave takes days from work years.
-        if (leave.IsArchived || leave.Type is not (LeaveType.Annual or LeaveType.AdditionalKeepsAnnual)) return;
+        // Only live annual or additional leave takes days from work years.
+        if (leave.IsArchived || leave.Type is not (LeaveType.Annual or LeaveType.Additional)) return;
         LeaveBalance.MaterializeYears(data, person, leave.From);
         // The leave is taken out of the list while the balance is calculated so it does not count
         // against itself, and finally puts it back at the same index even if the calculation

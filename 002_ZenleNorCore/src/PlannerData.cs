@@ -121,10 +121,10 @@ internal static class DataMigration
         // HR positions are checked first so an HR director is not treated as a director.
         if (position.Contains("кадр") || position.Contains("персонал") || position.Contains("hr")) return null;
         // Deputy is checked before director because deputy titles also contain the director stem.
-        if (position.Contains("заместител") || position.StartsWith("зам. директор") || position.StartsWith("замдиректор")) return nameof(ManagementRole.DeputyDirector);
-        if (position.Contains("директор")) return nameof(ManagementRole.Director);
+        if (position.Contains("заместител") || position.StartsWith("зам. директор") || position.StartsWith("замдиректор")) return nameof(EmployeeRole.DeputyDirector);
+        if (position.Contains("директор")) return nameof(EmployeeRole.Director);
         if (position.Contains("начальник") || position.Contains("руководител") || position.Contains("заведующ"))
-            return position.Contains("бюро") || position.Contains("групп") ? nameof(ManagementRole.BureauManager) : nameof(ManagementRole.DepartmentManager);
+            return position.Contains("бюро") || position.Contains("групп") ? nameof(EmployeeRole.BureauManager) : nameof(EmployeeRole.DepartmentManager);
         return null;
     }
 }
