@@ -65,7 +65,7 @@ public partial class App : Application
             Data = loaded.Data;
             // After recovery ends with empty data, it is written at once to the main file only,
             // not the replica.
-            if (loaded.Source == RecoverySource.EmptyRecoveryRequired)
+            if (loaded.Source == RecoverySource.Empty)
                 await Store.SaveAsync(Data, saveReplica: false);
             Main = new MainWindow();
             Main.Activate();
@@ -87,6 +87,14 @@ public partial class App : Application
         }
     }
     public static void SaveSettings() => SettingsFile!.Save(Settings);
+    /// <summary>
+    /// A blank organization name in the settings takes the name that is shown instead.
+    /// </summary>
+    public static Task EnsureOrganizationNameLoadedAsync()
+    {
+        Settings.OrganizationName = OrganizationName;
+        return Task.CompletedTask;
+    }
     public static void ShowDesignPreview()
     {
         var app = (App)Current;

@@ -148,7 +148,7 @@ namespace ZenleNor
         /// NumberBox can hold NaN when cleared and a fractional value when typed, so it is checked
         /// for being finite, within 0..365 and whole; 12.5 fails, 12 passes.
         /// </summary>
-        private static bool ValidDays(double days) =>
+        internal static bool ValidDays(double days) =>
             double.IsFinite(days) && days is >= 0 and <= 365 && days == Math.Truncate(days);
 
         private async void Vacation_Click(object sender, RoutedEventArgs e) => await ShowDialogAsync("Период отпуска", new TextBlock

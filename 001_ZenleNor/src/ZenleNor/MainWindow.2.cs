@@ -10,6 +10,7 @@ using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media.Imaging;
 using WinRT.Interop;
 using ZenleNor.Core;
+using static ZenleNor.CardLayout;
 namespace ZenleNor;
 
 public sealed partial class MainWindow
@@ -21,11 +22,11 @@ public sealed partial class MainWindow
         // With no current employee, or when it is the viewer themself, the sick-leave dialog opens
         // without a rights check. person may be null here.
         if (person is null || Viewer.Id == person.Id)
-            await ShowAddSickLeave(person);
+            await EditSickLeave(person);
         else if (AccessPolicy.CanEditVacation(App.Data, Viewer, person))
-            await ShowAddSickLeave(person);
+            await EditSickLeave(person);
         else
-            await Dialogs.Info(this, "Внести больничный", "Выберите своего сотрудника в меню «Сотрудник».");
+            await AlertAsync("Внести больничный", "Выберите своего сотрудника в меню «Сотрудник».");
     }
 
     async Task ShowEmployeeCard(Employee person)
@@ -34,9 +35,9 @@ public sealed partial class MainWindow
         // silently rather than queued.
         if (_cardOpen)
             return;
-        if (!AccessPolicy.CanViewEmployeeCard(App.Data, Viewer, person))
+        if (Viewer is not null && !AccessPolicy.CanSee(App.Data, Viewer, person))
         {
-            await Dialogs.Info(this, "Карточка сотрудника",
+            await AlertAsync("Карточка сотрудника",
                 "Данные сотрудника доступны председателю администрации, своего подразделения и коллеге по отпуску. Личные данные видят только сам сотрудник и председатель администрации.");
             return;
         }
@@ -46,7 +47,7 @@ public sealed partial class MainWindow
         var editable = AccessPolicy.CanEditVacation(App.Data, Viewer, person);
         var previousFocus = FocusManager.GetFocusedElement(Root.XamlRoot) as Control;
         var completion = new TaskCompletionSource();
-        var overlay = new Grid { Background = BrushFromHex(App.Data.Settings.ThemeBackgroundHex), Padding = new Thickness(30) };
+        var overlay = new Grid { Background = BrushFor(App.Settings.AccentColor), Padding = new Thickness(30) };
         // Records each root child together with its current visibility so Close can restore
         // exactly what was visible before, instead of making everything visible.
         var underlying = Root.Children.OfType<UIElement>().Select(c => (c, c.Visibility)).ToArray();
@@ -100,7 +101,7 @@ public sealed partial class MainWindow
             try
             {
                 await action();
-                LoadFilters();
+                Refresh();
                 PopulateDepartments();
                 // Re-entry reopens the card for the same employee, so every successful action
                 // rebuilds the card from fresh data. It only works once Close has run and cleared
@@ -113,49 +114,8 @@ public sealed partial class MainWindow
             }
         }
         var photoButtons = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
-        photo = Txt(person.PhotoPath);
-        photoButtons.Children.Add(SecondaryButton("Добавить фотографию", async () =>
-        {
-            try
-            {
-                var picker = new FileOpenPicker();
-                picker.FileTypeFilter.Add(".jpg");
-                picker.FileTypeFilter.Add(".jpeg");
-                picker.FileTypeFilter.Add(".png");
-                picker.SuggestedStartLocation = PickerLocationId.PicturesLibrary;
-                InitializeWithWindow.Initialize(picker, WindowNative.GetWindowHandle(this));
-                var selected = await picker.PickSingleFileAsync();
-                if (selected is null)
-                    return;
-                // Anything that is not .png is stored as .jpg, which covers both .jpg and .jpeg
-                // from the picker filter.
-                var fileType = selected.FileType.ToLowerInvariant() == ".png" ? ".png" : ".jpg";
-                var storage = ApplicationData.Current.LocalFolder.Path;
-                var folder = Path.Combine(storage, "Avatars");
-                Directory.CreateDirectory(folder);
-                // The name is the employee id, then a fresh GUID, both in "N" form, plus the
-                // extension, e.g. "3f2a…c1-9b7e…04.jpg". Each upload therefore gets a new file
-                // instead of overwriting the previous one.
-                var fileName = person.Id.ToString("N") + "-" + Guid.NewGuid().ToString("N") + fileType;
-                photo.Text = fileName;
-                var bytes = await File.ReadAllBytesAsync(selected.Path);
-                var target = Path.Combine(folder, fileName);
-                // Opening an empty handle probes whether the target can be created before anything
-                // is written. On IOException the photo field has already been set to the new name,
-                // but nothing is saved.
-                try { File.OpenHandle(target, FileMode.Create, FileAccess.Write, FileShare.None).Dispose(); } catch (IOException) { error.Text = "Не удалось сохранить фотографию. Возможно, Windows блокирует эту папку."; return; }
-                await File.WriteAllBytesAsync(target, bytes);
-                // SaveChanges runs after the file is written and before the preview loads, so the
-                // stored photo name points to a file that already exists.
-                await SaveChanges();
-                var source = new BitmapImage();
-                using var stream = File.OpenRead(target).AsRandomAccessStream();
-                await source.SetSourceAsync(stream);
-                avatar.ProfilePicture = source;
-                headerAvatar.ProfilePicture = source;
-            }
-            catch (Exception ex) { error.Text = ex.Message; }
-        }));
+        photo = Txt(person.Photo);
+        photoButtons.Children.Add(SecondaryButton("Добавить фотографию", async () => await UploadPhotoAsync(person, photo, error, () => App.Store!.FlushAsync(App.Data), avatar, headerAvatar)));
         // Removing the photo only clears the field and the previews. Nothing is persisted until
         // Save is pressed.
         photoButtons.Children.Add(SecondaryButton("Удалить фотографию", () => { photo.Text = ""; avatar.ProfilePicture = null; headerAvatar.ProfilePicture = null; }));
@@ -172,25 +132,21 @@ public sealed partial class MainWindow
         var profilePanel = Section("Основное");
         profilePanel.Children.Add(form);
         personalTab.Children.Add(profilePanel);
-        var phone = Txt(person.Phone);
-        var extension = Txt(person.Extension);
+        var phone = Txt(person.MobilePhone);
+        var extension = Txt(person.InternalPhone);
         var hire = DateFieldAllowEmpty(person.HireDate);
         var position = Txt(person.Position);
         var notes = Txt(person.Notes);
-        var role = new ComboBox { ItemsSource = Enum.GetValues<AccessRole>(), SelectedItem = person.Role, MinWidth = 240 };
+        var role = new ComboBox { ItemsSource = RoleNames(), SelectedIndex = person.ManagementRole is { } held ? (int)held + 1 : 0, MinWidth = 240 };
         var annual = new NumberBox { Value = person.AnnualLeaveDays, Minimum = 0, SpinButtonPlacementMode = NumberBoxSpinButtonPlacementMode.Inline };
         var additional = new NumberBox { Value = person.AdditionalLeaveDays, Minimum = 0, SpinButtonPlacementMode = NumberBoxSpinButtonPlacementMode.Inline };
+        // The newer card's closure saves the fields and splits or deletes a vacation.
+        var card = new bk { qc = this, person = person, tabs = tabs, name = name, department = department, color = color, hire = hire, position = position, notes = notes, role = role, annual = annual, additional = additional, phone = phone, extension = extension, photo = photo, error = error, manager = manager };
         void Save()
         {
             error.Text = "";
-            // Empty selections fall back to the current values. A missing department or role keeps
-            // the person's own, and an empty hire date is passed as null. NumberBox values are
-            // truncated to int.
-            Action(() => SaveEmployeeAsync(person, name.Text, (department.SelectedItem as Department)?.Id ?? person.DepartmentId, color.Text,
-                (int)annual.Value, (int)additional.Value,
-                hire.Date is { } date ? DateOnly.FromDateTime(date.DateTime) : default(DateOnly?),
-                position.Text, notes.Text, role.SelectedItem is AccessRole selectedRole ? selectedRole : person.Role,
-                phone.Text, extension.Text, photo.Text));
+            // The fields are checked and saved as the card saves them; the card closes after a save.
+            Action(() => { card.rk(); return Task.CompletedTask; });
         }
         // Save, delete and the photo controls are shown only to viewers who may manage the
         // employee's department. Other viewers get the read-only fields below.
@@ -199,7 +155,7 @@ public sealed partial class MainWindow
         if (manager)
             personalTab.Children.Add(SecondaryButton("Удалить сотрудника", () => Action(() => DeleteEmployeeAsync(person))));
         if (manager)
-            personalTab.Children.Add(Section("Фотография", "Выберите JPG или PNG. Изображение сохраняется во внутреннем хранилище Windows.", photoButtons));
+            personalTab.Children.Add(Section("Фотография", "Выберите JPG или PNG. Изображение сохраняется в папке Avatars рядом с файлом данных.", photoButtons));
         var personalPanel = Section("Личное", "Контакты, даты начала работы и связанные внутренние отметки доступны председателю администрации.");
         if (manager)
         {
@@ -212,7 +168,7 @@ public sealed partial class MainWindow
         {
             foreach (var item in new (string Label, string? Value)[]
             {
-                ("Должность", person.Position), ("Телефон", person.Phone), ("Добавочный", person.Extension), ("Заметки", person.Notes)
+                ("Должность", person.Position), ("Телефон", person.MobilePhone), ("Добавочный", person.InternalPhone), ("Заметки", person.Notes)
             })
             {
                 var value = Read(item.Label, item.Value);
@@ -221,7 +177,7 @@ public sealed partial class MainWindow
             }
             foreach (var item in new (string Label, string? Value)[]
             {
-                ("Дата найма", person.HireDate?.ToString("dd.MM.yyyy")), ("Начало стажа инвалидности", person.HearingLossDate?.ToString("dd.MM.yyyy"))
+                ("Дата найма", person.HireDate?.ToString("dd.MM.yyyy"))
             })
                 personalPanel.Children.Add(Read(item.Label, item.Value));
         }
@@ -236,14 +192,14 @@ public sealed partial class MainWindow
         else
         {
             workPanel.Children.Add(Read("Подразделение", current?.Name ?? "Не выбрано"));
-            workPanel.Children.Add(Read("Права доступа", RoleText(person.Role)));
+            workPanel.Children.Add(Read("Права доступа", RoleText(person.ManagementRole)));
         }
         workPanel.Children.Add(Read("Отображаемый цвет", person.Color));
         workTab.Children.Add(workPanel);
         var lead = App.Data.Employees.FirstOrDefault(x => x.Id == current?.ManagerId);
         workPanel.Children.Add(Read("Руководитель подразделения", lead is null ? "Не назначен" : DisplayNames.Position(lead.Position) + ": " + lead.FullName));
         // When the employee has no department, the value is null and Read receives no text for it.
-        workPanel.Children.Add(Read("Непосредственный руководитель", current is null ? null : DisplayNames.Position(current.DepartmentHeadTitle) + ": " + current.DepartmentHeadName));
+        workPanel.Children.Add(Read("Непосредственный руководитель", current is null || lead is null ? null : DisplayNames.Position(lead.Position) + ": " + lead.FullName));
 
         var leavePanel = Section("Баланс и переходящие остатки", "Баланс берётся из утверждённых и запланированных периодов за выбранный год. Графа использовано содержит только прошедшие дни.");
         var year = new TextBox { MinWidth = 120 };
@@ -257,11 +213,11 @@ public sealed partial class MainWindow
             string y = year.Text.Trim();
             // An empty or unparsable year falls back to the current year. The text box is then
             // rewritten with the year actually used, so "abc" becomes e.g. "2025".
-            int selectedYear = string.IsNullOrWhiteSpace(y) ? AccessPolicy.Today.Year : int.TryParse(y, out var value) ? value : AccessPolicy.Today.Year;
+            int selectedYear = string.IsNullOrWhiteSpace(y) ? DateTime.Today.Year : int.TryParse(y, out var value) ? value : DateTime.Today.Year;
             year.Text = selectedYear.ToString();
             // Sums run over every balance line for this person and year; with no lines, every
             // figure shows 0.
-            var lines = App.Data.BalanceLines.Where(x => x.PersonId == person.Id && x.Year == selectedYear).ToArray();
+            var lines = LeaveBalance.Calculate(App.Data, person, new DateOnly(selectedYear, 12, 31)).Lines.ToArray();
             leaveDetails.Children.Add(Label($"Положено дней: {lines.Sum(l => l.Entitlement)}"));
             leaveDetails.Children.Add(Label($"Корректировка: {lines.Sum(l => l.Adjustment)}"));
             leaveDetails.Children.Add(Label($"Использовано дней: {lines.Sum(l => l.Used)}"));
@@ -271,7 +227,7 @@ public sealed partial class MainWindow
 
         var leaveRows = new StackPanel { Spacing = 8 };
         var calendarPanel = Section("Календарные планы и распределение отпусков");
-        calendarPanel.Children.Add(ActionButton("Добавить отпуск", () => ShowAddVacation(person)));
+        calendarPanel.Children.Add(ActionButton("Добавить отпуск", () => EditLeaveAsync(person)));
         calendarPanel.Children.Add(leaveRows);
         annualTab.Children.Add(calendarPanel);
         void ShowLeaves()
@@ -282,14 +238,14 @@ public sealed partial class MainWindow
                 // The day count is inclusive. From 01.07 to 14.07 gives 14 - 1 + 1 = 14 days.
                 leaveRows.Children.Add(Label($"{leave.From:dd.MM.yyyy} — {leave.To:dd.MM.yyyy} · {leave.To.DayNumber - leave.From.DayNumber + 1} дн. · {DisplayNames.For(leave.Type)} · {(leave.IsArchived ? "Архив" : DisplayNames.For(leave.Status))}\n{leave.Note}"));
                 if (editable)
-                    leaveRows.Children.Add(ActionButton("Изменить отпуск / распределение", () => Action(() => EditVacation(leave))));
+                    leaveRows.Children.Add(ActionButton("Изменить отпуск / распределение", () => Action(() => EditLeaveAsync(person, leave))));
                 if (editable && !leave.IsArchived)
-                    leaveRows.Children.Add(ActionButton("Разделить период / удалить день…", () => Action(() => SplitVacation(leave))));
+                    leaveRows.Children.Add(ActionButton("Разделить период / удалить день…", () => Action(() => new bl { leave = leave, ro = card }.rw())));
                 // The card is closed before jumping to the calendar, since the overlay hides the
                 // rest of the window.
-                leaveRows.Children.Add(ActionButton("Показать в календаре", () => { Close(); ShowVacationInCalendar(leave); }));
+                leaveRows.Children.Add(ActionButton("Показать в календаре", () => { Close(); ShowVacation(leave); }));
                 if (editable)
-                    leaveRows.Children.Add(ActionButton("Удалить отпуск…", () => Action(() => DeleteVacation(leave))));
+                    leaveRows.Children.Add(ActionButton("Удалить отпуск…", () => Action(() => new bl { leave = leave, ro = card }.rz())));
             }
             if (leaveRows.Children.Count == 0)
                 leaveRows.Children.Add(Label("Отпусков нет"));
@@ -297,10 +253,10 @@ public sealed partial class MainWindow
 
         var sickPanel = Section("Больничные листы", "Отдельный раздел учёта в баланс отпуска не входит.");
         var sickRows = new StackPanel { Spacing = 8 };
-        var sickYear = new TextBox { MinWidth = 120, Text = AccessPolicy.Today.Year.ToString() };
+        var sickYear = new TextBox { MinWidth = 120, Text = DateTime.Today.Year.ToString() };
         sickPanel.Children.Add(new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, Children = { new TextBlock { Text = "Год", VerticalAlignment = VerticalAlignment.Center }, sickYear } });
         sickPanel.Children.Add(sickRows);
-        sickPanel.Children.Add(ActionButton("Добавить больничный", () => ShowAddSickLeave(person)));
+        sickPanel.Children.Add(ActionButton("Добавить больничный", () => EditSickLeave(person)));
         sickTab.Children.Add(sickPanel);
         void ShowSickLeaves()
         {
@@ -319,14 +275,14 @@ public sealed partial class MainWindow
                 sickRows.Children.Add(SecondaryButton("Изменить", () => Action(async () => await EditSickLeave(person, leave))));
                 sickRows.Children.Add(SecondaryButton("Удалить", () => Action(async () =>
                 {
-                    if (await Dialogs.Confirm(this, "Удалить больничный",
-                        $"Больничный период {leave.From:dd.MM.yyyy} — {leave.To:dd.MM.yyyy} будет удалён без пересчёта баланса отпусков.", "Удалить больничный"))
+                    if (await ConfirmAsync("Удалить больничный",
+                        $"Больничный период {leave.From:dd.MM.yyyy} — {leave.To:dd.MM.yyyy} будет удалён без пересчёта баланса отпусков."))
                     {
                         // The sick leave is removed and saved directly, with no reload of the
                         // card. Only this list is redrawn, and vacation balances are left
                         // unchanged.
                         App.Data.SickLeaves.Remove(leave);
-                        await SaveChanges();
+                        await App.Store!.FlushAsync(App.Data);
                         ShowSickLeaves();
                     }
                 })));
@@ -336,8 +292,8 @@ public sealed partial class MainWindow
         }
 
         historyTab.Children.Add(Section("История изменений", "Журнал показывает дату, действие и комментарий по изменениям сотрудника."));
-        foreach (var item in App.Data.AuditEntries.Where(x => x.EmployeeId == person.Id).OrderByDescending(x => x.At))
-            historyTab.Children.Add(new TextBlock { Text = item.At.ToLocalTime().ToString("f") + " " + item.Summary + (item.Details is null ? "" : "\n" + item.Details), TextWrapping = TextWrapping.Wrap });
+        foreach (var item in App.Data.Audit.Where(x => x.PersonId == person.Id).OrderByDescending(x => x.At))
+            historyTab.Children.Add(new TextBlock { Text = item.At.ToLocalTime().ToString("f") + " " + item.Action + (item.Details is null ? "" : "\n" + item.Details), TextWrapping = TextWrapping.Wrap });
 
         var closeButton = new Button { Content = "Закрыть", VerticalAlignment = VerticalAlignment.Top };
         closeButton.Click += (_, _) => Close();
@@ -362,4 +318,50 @@ public sealed partial class MainWindow
         await completion.Task;
     }
 
+    /// <summary>
+    /// Copies a chosen JPG or PNG into the Avatars folder beside the data file, puts its name into
+    /// the photo field, saves and shows it.
+    /// </summary>
+    async Task UploadPhotoAsync(Employee person, TextBox photo, TextBlock error, Func<Task> save, PersonPicture avatar, PersonPicture headerAvatar)
+    {
+        try
+        {
+            var picker = new FileOpenPicker();
+            picker.FileTypeFilter.Add(".jpg");
+            picker.FileTypeFilter.Add(".jpeg");
+            picker.FileTypeFilter.Add(".png");
+            picker.SuggestedStartLocation = PickerLocationId.PicturesLibrary;
+            InitializeWithWindow.Initialize(picker, WindowNative.GetWindowHandle(this));
+            var selected = await picker.PickSingleFileAsync();
+            if (selected is null)
+                return;
+            // Anything that is not .png is stored as .jpg, which covers both .jpg and .jpeg
+            // from the picker filter.
+            var fileType = selected.FileType.ToLowerInvariant() == ".png" ? ".png" : ".jpg";
+            var storage = Path.GetDirectoryName(App.Store!.FilePath)!;
+            var folder = Path.Combine(storage, "Avatars");
+            Directory.CreateDirectory(folder);
+            // The name is the employee id, then a fresh GUID, both in "N" form, plus the
+            // extension, e.g. "3f2a…c1-9b7e…04.jpg". Each upload therefore gets a new file
+            // instead of overwriting the previous one.
+            var fileName = person.Id.ToString("N") + "-" + Guid.NewGuid().ToString("N") + fileType;
+            photo.Text = fileName;
+            var bytes = await File.ReadAllBytesAsync(selected.Path);
+            var target = Path.Combine(folder, fileName);
+            // Opening an empty handle probes whether the target can be created before anything
+            // is written. On IOException the photo field has already been set to the new name,
+            // but nothing is saved.
+            try { File.OpenHandle(target, FileMode.Create, FileAccess.Write, FileShare.None).Dispose(); } catch (IOException) { error.Text = "Не удалось сохранить фотографию. Возможно, Windows блокирует эту папку."; return; }
+            await File.WriteAllBytesAsync(target, bytes);
+            // save runs after the file is written and before the preview loads, so the
+            // stored photo name points to a file that already exists.
+            await save();
+            var source = new BitmapImage();
+            using var stream = File.OpenRead(target).AsRandomAccessStream();
+            await source.SetSourceAsync(stream);
+            avatar.ProfilePicture = source;
+            headerAvatar.ProfilePicture = source;
+        }
+        catch (Exception ex) { error.Text = ex.Message; }
+    }
 }

@@ -43,14 +43,14 @@ public sealed partial class MainWindow
         // The click handler passes only entries whose Id is in App.Data.Vacations, so sick-leave
         // entries mixed into the day's list never reach the remove-day path.
         button.Click += async (_, _) => await DayClickedAsync(date, vacations.Where(v => App.Data.Vacations.Any(original => original.Id == v.Id)).ToList());
-        button.ContextRequested += (_, e) => { var menu = new MenuFlyout(); var add = new MenuFlyoutItem { Text = "Добавить больничный…" }; add.Click += async (_, _) => { if (Viewer is not null) await EditSickAsync(Viewer, null, date); }; menu.Items.Add(add); menu.ShowAt(button); e.Handled = true; };
+        button.ContextRequested += (_, e) => { var menu = new MenuFlyout(); var add = new MenuFlyoutItem { Text = "Добавить больничный…" }; add.Click += async (_, _) => { if (Viewer is not null) await EditSickLeave(Viewer, null, date); }; menu.Items.Add(add); menu.ShowAt(button); e.Handled = true; };
         button.PointerPressed += (_, _) => { _dragFrom = date; _dragTo = date; };
         button.PointerEntered += (_, _) => { if (_dragFrom is not null) _dragTo = date; };
         // Endpoints are cleared before the await so a second release cannot reuse them. A press
         // and release on the same day leaves start equal to end, and that case is skipped here so
         // the Click handler alone deals with single-day input. A drag in either direction is put
         // in order, so dragging from the 12th back to the 9th adds 9–12.
-        button.PointerReleased += async (_, _) => { var start = _dragFrom; var end = _dragTo; _dragFrom = _dragTo = null; if (start is not null && end is not null && start != end) await AddVacationAsync(start < end ? start.Value : end.Value, start > end ? start.Value : end.Value); };
+        button.PointerReleased += async (_, _) => { var start = _dragFrom; var end = _dragTo; _dragFrom = _dragTo = null; if (start is not null && end is not null && start != end) await AddLeaveAsync(Viewer?.Id, start < end ? start.Value : end.Value, start > end ? start.Value : end.Value); };
         var day = new Grid(); day.Children.Add(button);
         var markers = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 1, HorizontalAlignment = HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Bottom, Margin = new Thickness(3, 0, 0, 3) };
         // At most four colour markers are drawn. People missing from the employees dictionary are
@@ -95,15 +95,12 @@ public sealed partial class MainWindow
             var names = overlap.People.Select(id => App.Data.Employees.FirstOrDefault(e => e.Id == id)?.FullName).Where(name => name is not null).ToArray();
             var button = new Button { Content = Label($"{overlap.From:dd.MM}–{overlap.To:dd.MM} · {overlap.People.Count} чел. / {overlap.Days} дн.\n{string.Join(", ", names.Take(3))}"), HorizontalAlignment = HorizontalAlignment.Stretch, HorizontalContentAlignment = HorizontalAlignment.Left };
             ToolTipService.SetToolTip(button, string.Join("\n", names));
-            button.Click += async (_, _) => await ShowOverlapAsync(overlap);
+            button.Click += async (_, _) => await OpenOverlap(overlap);
             OverlapsPanel.Children.Add(button);
         }
         // The placeholder appears only when no overlap buttons were added.
         if (OverlapsPanel.Children.Count == 0) OverlapsPanel.Children.Add(new TextBlock { Text = "Пересечений в выбранном подразделении нет", Opacity = .7 });
     }
-    private async Task ShowOverlapAsync(OverlapPeriod overlap)
-        => await ShowTextAsync("Пересечение на " + overlap.Days + " дн.",
-            $"Период: {overlap.From:d MMMM yyyy} – {overlap.To:d MMMM yyyy}\nПересекающихся дней в этом диапазоне: {overlap.Days}\nСотрудники:\n{string.Join('\n', overlap.People.Select(id => App.Data.Employees.FirstOrDefault(e => e.Id == id)?.FullName).Where(n => n is not null))}", false);
 
     private async Task DayClickedAsync(DateOnly date, List<Vacation> vacations)
     {
@@ -121,7 +118,7 @@ public sealed partial class MainWindow
                 App.Changed(Viewer.Id, "Удалён день отпуска", date.ToString("yyyy-MM-dd"));
             }
         }
-        else await AddVacationAsync(date, date);
+        else await AddLeaveAsync(Viewer.Id, date, date);
     }
     private void Theme_Click(object sender, RoutedEventArgs e) { App.Settings.Theme = App.Settings.Theme switch { "System" => "Light", "Light" => "Dark", _ => "System" }; App.SaveSettings(); ApplyTheme(); }
     /// <summary>
@@ -175,5 +172,5 @@ public sealed partial class MainWindow
     }
     private async void AddEmployee_Click(object sender, RoutedEventArgs e) => await AddEmployeeAsync();
     private async void AddDepartment_Click(object sender, RoutedEventArgs e) => await AddDepartmentAsync();
-    private async void Settings_Click(object sender, RoutedEventArgs e) => await ShowSettingsAsync();
+    private async void Settings_Click(object sender, RoutedEventArgs e) => await OpenSettings();
 }

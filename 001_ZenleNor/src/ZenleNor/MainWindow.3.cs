@@ -14,7 +14,7 @@ public sealed partial class MainWindow : Window
     {
         if (_readOnly) return;
         var viewer = Viewer;
-        var departments = App.Data.Departments.Where(d => UserSession.CanAddEmployee(App.Data, viewer, d.Id)).OrderBy(d => d.Name).ToList();
+        var departments = App.Data.Departments.Where(d => viewer is null || AccessPolicy.CanManageEmployees(App.Data, viewer, d.Id)).OrderBy(d => d.Name).ToList();
         // No department the viewer may add to means there is nothing to offer, so the dialog is
         // not shown.
         if (departments.Count == 0) return;
@@ -73,11 +73,11 @@ public sealed partial class MainWindow : Window
         // A computed work year is stored only when first referenced, so the adjustment's year id
         // always resolves and an existing year is never added twice.
         if (source != null && !App.Data.WorkYears.Any(w => w.Id == source.Id)) App.Data.WorkYears.Add(source);
-        BalanceRecords.AddAdjustment(App.Data, person.Id, source?.Id, kind.SelectedIndex == 0 ? LeaveType.Основной : LeaveType.ДопОплачиваемый, (int)days.Value, reason.Text, Viewer?.Id);
+        BalanceRecords.AddAdjustment(App.Data, person.Id, source?.Id, kind.SelectedIndex == 0 ? LeaveType.Annual : LeaveType.Additional, (int)days.Value, reason.Text, Viewer?.Id);
         App.Store.ScheduleSave(App.Data); Refresh();
     }
 
-    async Task AlertAsync(string title, string message)
+    public async Task AlertAsync(string title, string message)
     {
         // A dialog needs a XamlRoot, which is null until the root element has loaded, so an alert
         // raised during startup waits for the Loaded event first.

@@ -34,27 +34,6 @@ public sealed partial class MainWindow
         " · Windows 10/11 · .NET 8 и WinUI 3\n" +
         "Данные хранятся локально в JSON. Выбор пользователя не является авторизацией.");
 
-    private async void CurrentUser_Click(object sender, RoutedEventArgs e)
-    {
-        // The picker never opens while Viewer is set, in read-only mode, or when there are no
-        // employees. This guard also keeps SelectedIndex = 0 pointing at a real item.
-        if (Viewer is not null || App.Data.Employees.Count == 0 || _readOnly) return;
-        // Employees are listed alphabetically by FullName. The first one is preselected, so
-        // confirming the dialog without a change picks that employee.
-        var box = new ComboBox
-        {
-            Header = "Текущий сотрудник (без авторизации)",
-            ItemsSource = App.Data.Employees.OrderBy(p => p.FullName).ToList(),
-            DisplayMemberPath = nameof(Employee.FullName),
-            SelectedIndex = 0,
-            HorizontalAlignment = HorizontalAlignment.Stretch
-        };
-        // The user changes only when the primary button is pressed and the selected item is an
-        // Employee. Cancel or a null selection leaves the current user as it was.
-        if (await Dialog("Выберите пользователя Dortanex", box, "Выбрать").ShowAsync() == ContentDialogResult.Primary &&
-            box.SelectedItem is Employee p) SelectUser(p.Id);
-    }
-
     /// <summary>
     /// HTML-encodes the text before it is inserted into markup.
     /// </summary>

@@ -108,7 +108,7 @@ public sealed partial class MainWindow
     /// </summary>
     async Task EditWorkYear(Employee person)
     {
-        if (_readOnly || Viewer is null || !AccessPolicy.CanEditPersonalPermissionFields(Viewer, person)) return;
+        if (_readOnly || Viewer is null || !AccessPolicy.CanManageEmployees(App.Data, Viewer, person.DepartmentId)) return;
         // Years are computed up to the end of the displayed year, with the earliest year at index
         // 0.
         var years = LeaveBalance.Years(App.Data, person, new DateOnly(_year, 12, 31));
@@ -121,7 +121,7 @@ public sealed partial class MainWindow
         var reason = new TextBox { Header = "Причина изменения периода / нормы" };
         chooser.SelectionChanged += (_, _) =>
         {
-            var y = years[chooser.SelectedIndex]; from.Date = y.From; to.Date = y.To; annual.Value = y.AnnualDays; additional.Value = y.AdditionalDays;
+            var y = years[chooser.SelectedIndex]; from.Date = y.From.ToDateTime(TimeOnly.MinValue); to.Date = y.To.ToDateTime(TimeOnly.MinValue); annual.Value = y.AnnualDays; additional.Value = y.AdditionalDays;
         };
         var panel = new StackPanel { Width = 450, Spacing = 10 };
         foreach (var element in new UIElement[] { chooser, from, to, annual, additional, reason }) panel.Children.Add(element);
@@ -129,7 +129,7 @@ public sealed partial class MainWindow
         var source = years[chooser.SelectedIndex];
         // Stored years are matched by person and start date. The year being edited is excluded by
         // its original start, so it cannot collide with itself. The ranges are inclusive.
-        if (!(Dates(from, to, out var first, out var last) && ValidDays(annual.Value) && ValidDays(additional.Value) && !string.IsNullOrWhiteSpace(reason.Text)
+        if (!(Dates(from, to, out var first, out var last) && DesignPreviewWindow.ValidDays(annual.Value) && DesignPreviewWindow.ValidDays(additional.Value) && !string.IsNullOrWhiteSpace(reason.Text)
               && !App.Data.WorkYears.Any(y => y.PersonId == person.Id && y.From != source.From && y.From <= last && first <= y.To)))
         { await AlertAsync("Проверьте период", "Нужны правильные даты, нормы, причина. Период не должен пересекать другие сохранённые рабочие годы."); return; }
         var before = $"{source.From:d} — {source.To:d}, нормы {source.AnnualDays}/{source.AdditionalDays}";

@@ -67,7 +67,7 @@ public sealed partial class MainWindow : Window
 
         internal Task rc()
         {
-            return qc.AdjustBalanceAsync(person);
+            return qc.AddPayrollAdjustmentAsync(person);
         }
 
         internal void rd()
@@ -77,7 +77,7 @@ public sealed partial class MainWindow : Window
 
         internal Task re()
         {
-            return qc.EditWorkYearAsync(person);
+            return qc.EditWorkYear(person);
         }
 
         internal void rf()
@@ -123,7 +123,7 @@ public sealed partial class MainWindow : Window
 
         internal Task ri()
         {
-            return qc.EditSickAsync(person);
+            return qc.EditSickLeave(person);
         }
 
         /// <summary>
@@ -145,7 +145,7 @@ public sealed partial class MainWindow : Window
         {
             // Rejects a blank name, no department, a bad colour, invalid day norms, a hire date
             // after today, or a non-portable photo path. A blank photo is checked as null.
-            if (!string.IsNullOrWhiteSpace(name.Text) && department.SelectedItem is Department dep && PlannerValidation.IsColor(color.Text) && MainWindow.ValidDays(annual.Value) && MainWindow.ValidDays(additional.Value) && !(hire.Date?.Date > DateTime.Today) && PlannerValidation.IsPortablePhoto((string.IsNullOrWhiteSpace(photo.Text) ? null : photo.Text.Trim())))
+            if (!string.IsNullOrWhiteSpace(name.Text) && department.SelectedItem is Department dep && PlannerValidation.IsColor(color.Text) && DesignPreviewWindow.ValidDays(annual.Value) && DesignPreviewWindow.ValidDays(additional.Value) && !(hire.Date?.Date > DateTime.Today) && PlannerValidation.IsPortablePhoto((string.IsNullOrWhiteSpace(photo.Text) ? null : photo.Text.Trim())))
             {
                 // Snapshot taken before any assignment, so the audit record can show the state
                 // before the edit.
@@ -413,7 +413,7 @@ public sealed partial class MainWindow : Window
 
         internal Task sj()
         {
-            return sf.sc.qc.EditSickAsync(sf.sc.person, sick);
+            return sf.sc.qc.EditSickLeave(sf.sc.person, sick);
         }
 
         internal void sk()

@@ -16,7 +16,7 @@ public sealed partial class MainWindow : Window
 {
         private async void ExportReport_Click(object s, RoutedEventArgs e)
         {
-            var r = await SelectReportAsync();
+            var r = await ChooseReportAsync();
             if (r is null) return;
             var p = new FileSavePicker { SuggestedFileName = r.Title };
             p.FileTypeChoices.Add("Книга Excel", [".xlsx"]);
@@ -31,14 +31,17 @@ public sealed partial class MainWindow : Window
             // The _fileOperation flag blocks a second import while one is running. It is set only
             // after a file is picked, so cancelling the picker leaves it clear.
             if (_fileOperation) return;
-            var p = new FileOpenPicker { FileTypeFilter = { ".json" } };
+            var p = new FileOpenPicker { FileTypeFilter = { ".json", ".docx" } };
             InitializeWithWindow.Initialize(p, WindowNative.GetWindowHandle(this));
             var f = await p.PickSingleFileAsync();
             if (f is null) return;
             _fileOperation = true;
             try
             {
-                var incoming = await DataStore.ReadAsync(f.Path);
+                // A Word vacation schedule is read by the importer and then goes the same way as a
+                // data file.
+                var schedule = f.FileType.Equals(".docx", StringComparison.OrdinalIgnoreCase) ? QualityScheduleImporter.Import(f.Path) : null;
+                var incoming = schedule?.Data ?? await DataStore.ReadAsync(f.Path);
                 var d = new ContentDialog
                 {
                     Title = "Импорт JSON",
@@ -46,6 +49,7 @@ public sealed partial class MainWindow : Window
                     PrimaryButtonText = "Заменить", SecondaryButtonText = "Объединить", CloseButtonText = "Отмена",
                     XamlRoot = Root.XamlRoot, DefaultButton = ContentDialogButton.Close
                 };
+                if (schedule is not null) d.Content = new ScrollViewer { MaxHeight = 420, Content = Label($"{d.Content}\nПредупреждения ({schedule.Warnings.Count}):\n{string.Join("\n", schedule.Warnings)}") };
                 var mode = await d.ShowAsync(); if (mode == ContentDialogResult.None) return;
                 if (mode == ContentDialogResult.Secondary)
                 {
@@ -99,7 +103,7 @@ public sealed partial class MainWindow : Window
             if (_readOnly || Viewer == null || !AccessPolicy.CanManageEmployees(App.Data, Viewer, person.DepartmentId)) return;
             // Only departments the viewer can access, other than the current one, are offered as
             // targets.
-            var departments = App.Data.Departments.Where(d => d.Id != person.DepartmentId && AccessPolicy.CanAccessDepartment(App.Data, Viewer, d.Id))
+            var departments = App.Data.Departments.Where(d => d.Id != person.DepartmentId && AccessPolicy.CanManageEmployees(App.Data, Viewer, d.Id))
                 .OrderBy(d => d.Name).ToList();
             if (departments.Count == 0)
             {

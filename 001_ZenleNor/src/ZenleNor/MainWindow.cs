@@ -101,7 +101,7 @@ public sealed partial class MainWindow : Window
         bool shift=(GetKeyState((int)VirtualKey.Shift)&0x8000)!=0;
         // The Shift+S case must stay before the plain S case, or Ctrl+Shift+S would run a plain
         // save.
-        switch(e.Key){case VirtualKey.N when !shift:NewFileAsync();break;case VirtualKey.O when !shift:ImportAsync();break;case VirtualKey.S when shift:SaveAsAsync();break;case VirtualKey.S:SaveFile_Click(sender,new RoutedEventArgs());break;case CommaKey:ShowSettingsAsync();break;default:return;}e.Handled=true;
+        switch(e.Key){case VirtualKey.N when !shift:NewFileAsync();break;case VirtualKey.O when !shift:ImportAsync();break;case VirtualKey.S when shift:SaveBackupCopyAsync();break;case VirtualKey.S:SaveFile_Click(sender,new RoutedEventArgs());break;case CommaKey:OpenSettings();break;default:return;}e.Handled=true;
     }
     public void ShowVacation(Vacation vacation){_year=vacation.From.Year;_highlightFrom=vacation.From;_highlightTo=vacation.To;ShowMain();Refresh();}
     public void ShowMain()
@@ -130,11 +130,6 @@ public sealed partial class MainWindow : Window
     /// during shutdown.
     /// </summary>
     public void CloseForExit(){_exit=true;App.CloseDesignPreview();_dayTimer.Stop();_searchDelay.Stop();try{App.SaveSettings();}catch(Exception error){App.Store?.Log(error);}Close();}
-    public async Task ShowSettingsAsync()
-    {
-        var scroll=new ScrollViewer{Padding=new Thickness(24),MaxHeight=640,HorizontalScrollMode=ScrollMode.Disabled,VerticalScrollMode=ScrollMode.Auto,Content=new Border{MaxWidth=520,Child=new SettingsControl()}};
-        var dialog=new ContentDialog{XamlRoot=Root.XamlRoot,Title="Настройки",CloseButtonText="Закрыть",DefaultButton=ContentDialogButton.Close,Content=scroll};await dialog.ShowAsync();
-    }
     private void DesignPreview_Click(object sender, RoutedEventArgs e)=>App.ShowDesignPreview();
     private Employee? Viewer=>App.Data.Employees.FirstOrDefault(e=>e.Id==App.Settings.CurrentEmployeeId);
     private readonly Dictionary<Guid,int> _employeeTabs=[];
@@ -213,14 +208,6 @@ public sealed partial class MainWindow : Window
     public void SetReadOnlyError(string message)
     {
         _readOnly=true;_startupError=message;StatusText.Text=message;Refresh();
-    }
-    public async Task AlertAsync(string title,string message)
-    {
-        var dialog=new ContentDialog{XamlRoot=Root.XamlRoot,Title=title,Content=new TextBlock{Text=message,TextWrapping=TextWrapping.WrapWholeWords,MaxWidth=420},CloseButtonText="Закрыть",DefaultButton=ContentDialogButton.Close};await dialog.ShowAsync();
-    }
-    public async Task<bool> ConfirmAsync(string title,string message)
-    {
-        var dialog=new ContentDialog{XamlRoot=Root.XamlRoot,Title=title,Content=new TextBlock{Text=message,TextWrapping=TextWrapping.WrapWholeWords,MaxWidth=420},PrimaryButtonText="Удалить",CloseButtonText="Отмена",DefaultButton=ContentDialogButton.Close};return await dialog.ShowAsync()==ContentDialogResult.Primary;
     }
     public void NotifySaveError(Exception exception)
     {

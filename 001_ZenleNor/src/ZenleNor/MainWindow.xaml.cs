@@ -159,7 +159,7 @@ public sealed partial class MainWindow
         ProfileDetails.Text = person is null ? "Выберите пользователя в верхней панели"
             : person.Position + " · " + App.Data.Departments.FirstOrDefault(d => d.Id == person.DepartmentId)?.Name;
         ProfileContacts.Text = person is null ? "Откройте карточку по имени в дереве команды"
-            : "Мобильный: " + DisplayValue(person.MobilePhone) + " · Внутренний: " + DisplayValue(person.InternalPhone);
+            : "Мобильный: " + es(person.MobilePhone) + " · Внутренний: " + es(person.InternalPhone);
         var balance = person is null ? null : LeaveBalance.Calculate(App.Data, person, new DateOnly(_year, 12, 31));
         // The balance is shown only if the person has a hire date or at least one work year.
         // Otherwise a dash appears.
