@@ -75,6 +75,17 @@ public sealed partial class MainWindow
             c.tabs.TabItems.Add(new TabViewItem { Header = header, IsClosable = false, Content = new ScrollViewer { Content = panel } });
             return panel;
         }
+        // A tab with a year box, the add button for those who may edit, and the list it returns.
+        StackPanel YearTab(string header, string add, Action addAction, out TextBox year)
+        {
+            var panel = Tab(header);
+            year = new TextBox { Header = "Год", Text = _year.ToString(Russian), Width = 120, HorizontalAlignment = HorizontalAlignment.Left };
+            panel.Children.Add(year);
+            if (c.editable) panel.Children.Add(ActionButton(add, addAction));
+            var rows = new StackPanel { Spacing = 6 };
+            panel.Children.Add(rows);
+            return rows;
+        }
 
         var main = Tab("Основные сведения");
         c.error = Err();
@@ -116,13 +127,8 @@ public sealed partial class MainWindow
         main.Children.Add(photo);
         main.Children.Add(buttons);
 
-        var leaves = Tab("Отпуска");
-        c.year = new TextBox { Header = "Год", Text = _year.ToString(Russian), Width = 120, HorizontalAlignment = HorizontalAlignment.Left };
+        c.leaveRows = YearTab("Отпуска", "Добавить отпуск", c.qz, out c.year);
         c.year.TextChanged += c.qy;
-        c.leaveRows = new StackPanel { Spacing = 6 };
-        leaves.Children.Add(c.year);
-        if (c.editable) leaves.Children.Add(ActionButton("Добавить отпуск", c.qz));
-        leaves.Children.Add(c.leaveRows);
         c.qw();
 
         var balancePanel = Tab("Баланс");
@@ -142,13 +148,8 @@ public sealed partial class MainWindow
             balancePanel.Children.Add(ActionButton("Рабочие годы…", c.rd));
         }
 
-        var sick = Tab("Больничные");
-        c.sickYear = new TextBox { Header = "Год", Text = _year.ToString(Russian), Width = 120, HorizontalAlignment = HorizontalAlignment.Left };
+        c.sickRows = YearTab("Больничные", "Внести больничный", c.rh, out c.sickYear);
         c.sickYear.TextChanged += c.rg;
-        c.sickRows = new StackPanel { Spacing = 6 };
-        sick.Children.Add(c.sickYear);
-        if (c.editable) sick.Children.Add(ActionButton("Внести больничный", c.rh));
-        sick.Children.Add(c.sickRows);
         c.rf();
 
         var history = Tab("История");
