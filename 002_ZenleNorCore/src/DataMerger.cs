@@ -1,4 +1,6 @@
+using System.Text.Encodings.Web;
 using System.Text.Json;
+using System.Text.Unicode;
 namespace ZenleNor.Core;
 public static class DataMerger
 {
@@ -129,11 +131,13 @@ public static class DataMerger
         {
             var index=target.FindIndex(x=>id(x)==id(source));if(index<0){target.Add(source);return;}
             // Records are compared as serialized JSON; identical text means no conflict.
-            var left=JsonSerializer.Serialize(target[index]);var right=JsonSerializer.Serialize(source);if(left==right)return;
+            var left=JsonSerializer.Serialize(target[index],Readable);var right=JsonSerializer.Serialize(source,Readable);if(left==right)return;
             var conflict=new MergeConflict($"{kind}:{id(source)}",kind,id(source).ToString(),left,right);conflicts.Add(conflict);if(useIncoming?.Invoke(conflict)==true)target[index]=source;
         }
     }
-    static string EmployeeDetails(Employee employee)=>JsonSerializer.Serialize(new{ employee.FullName,employee.Position,employee.HireDate,employee.Notes,employee.Color,employee.ManagementRole,employee.AnnualLeaveDays,employee.AdditionalLeaveDays,employee.MobilePhone,employee.InternalPhone,employee.Photo });
+    static string EmployeeDetails(Employee employee)=>JsonSerializer.Serialize(new{ employee.FullName,employee.Position,employee.HireDate,employee.Notes,employee.Color,employee.ManagementRole,employee.AnnualLeaveDays,employee.AdditionalLeaveDays,employee.MobilePhone,employee.InternalPhone,employee.Photo },Readable);
+    // Conflict texts are shown to people, so Cyrillic is written as is, not as \uXXXX.
+    static readonly JsonSerializerOptions Readable=new(){Encoder=JavaScriptEncoder.Create(UnicodeRanges.All)};
     /// <summary>
     /// Deep copy through a JSON round trip; only members the serializer handles survive.
     /// </summary>

@@ -116,6 +116,7 @@ public class ExchangeTests
 
         Assert.Equal(["Сотрудник", "Отпуск"], preview.Report.Conflicts.Select(c => c.Kind));
         Assert.Equal(1, preview.Report.Employees);
+        Assert.Contains(org.Worker.FullName, preview.Report.Conflicts[0].Existing);
         Assert.Equal("Ведущий инженер", merged.Employees.Single(e => e.Id == org.Worker.Id).Position);
         Assert.Equal("", merged.Vacations.Single(v => v.Id == leave.Id).Note);
         Assert.NotEqual(org.Head.Color, merged.Employees.Single(e => e.Id == newcomer.Id).Color);

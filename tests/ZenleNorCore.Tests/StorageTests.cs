@@ -58,7 +58,7 @@ public class StorageTests
     {
         using var folder = new TempDirectory();
         var store = new DataStore(folder.Path);
-        File.WriteAllText(store.FilePath, "{\"meta\": {\"version\": 4}}");
+        File.WriteAllText(store.FilePath, "{\"meta\": {\"version\": 4}, \"vacations\": [{\"type\": \"Sabbatical\"}]}");
 
         var error = await Assert.ThrowsAsync<FutureVersionException>(store.LoadAsync);
         Assert.Contains("(4)", error.Message);

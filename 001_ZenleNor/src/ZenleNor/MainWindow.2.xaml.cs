@@ -42,15 +42,18 @@ public sealed partial class MainWindow
         AutomationProperties.SetName(button, tooltip.Replace('\n', ' '));
         // The click handler passes only entries whose Id is in App.Data.Vacations, so sick-leave
         // entries mixed into the day's list never reach the remove-day path.
-        button.Click += async (_, _) => await DayClickedAsync(date, vacations.Where(v => App.Data.Vacations.Any(original => original.Id == v.Id)).ToList());
+        // They are today's entries with those Ids: a split since this month was drawn replaces them.
+        button.Click += async (_, _) => await DayClickedAsync(date, App.Data.Vacations.Where(v => vacations.Any(shown => shown.Id == v.Id)).ToList());
         button.ContextRequested += (_, e) => { var menu = new MenuFlyout(); var add = new MenuFlyoutItem { Text = "Добавить больничный…" }; add.Click += async (_, _) => { if (Viewer is not null) await EditSickLeave(Viewer, null, date); }; menu.Items.Add(add); menu.ShowAt(button); e.Handled = true; };
-        button.PointerPressed += (_, _) => { _dragFrom = date; _dragTo = date; };
+        // The button handles press and release itself, so these handlers also take handled events.
+        button.AddHandler(UIElement.PointerPressedEvent, new PointerEventHandler((_, _) => { _dragFrom = date; _dragTo = date; }), true);
         button.PointerEntered += (_, _) => { if (_dragFrom is not null) _dragTo = date; };
         // Endpoints are cleared before the await so a second release cannot reuse them. A press
         // and release on the same day leaves start equal to end, and that case is skipped here so
         // the Click handler alone deals with single-day input. A drag in either direction is put
         // in order, so dragging from the 12th back to the 9th adds 9–12.
-        button.PointerReleased += async (_, _) => { var start = _dragFrom; var end = _dragTo; _dragFrom = _dragTo = null; if (start is not null && end is not null && start != end) await AddLeaveAsync(Viewer?.Id, start < end ? start.Value : end.Value, start > end ? start.Value : end.Value); };
+        // The pressed button holds the pointer, so the end day is the day button under it at release.
+        button.AddHandler(UIElement.PointerReleasedEvent, new PointerEventHandler(async (_, e) => { var start = _dragFrom; var end = VisualTreeHelper.FindElementsInHostCoordinates(e.GetCurrentPoint(null).Position, MonthsGrid).OfType<Button>().Select(b => b.Tag).OfType<DateOnly>().Cast<DateOnly?>().FirstOrDefault() ?? _dragTo; _dragFrom = _dragTo = null; if (start is not null && end is not null && start != end) await AddLeaveAsync(Viewer?.Id, start < end ? start.Value : end.Value, start > end ? start.Value : end.Value); }), true);
         var day = new Grid(); day.Children.Add(button);
         var markers = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 1, HorizontalAlignment = HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Bottom, Margin = new Thickness(3, 0, 0, 3) };
         // At most four colour markers are drawn. People missing from the employees dictionary are

@@ -46,9 +46,9 @@ public sealed partial class MainWindow : Window
     {
         if (_readOnly || Viewer == null) return;
         var people = VisibleEmployees().Where(e => AccessPolicy.CanEditVacation(App.Data, Viewer, e)).ToList();
-        // Preselects the requested person, then the viewer, then the first editable employee; null
-        // when none is editable.
-        var box = new ComboBox { Header = "Сотрудник", ItemsSource = people, DisplayMemberPath = "FullName", SelectedItem = people.FirstOrDefault(e => e.Id == personId) ?? people.FirstOrDefault(e => e.Id == Viewer.Id) ?? people.FirstOrDefault(), HorizontalAlignment = HorizontalAlignment.Stretch };
+        // Preselects the requested person; with none given, the viewer, then the first editable
+        // employee; null when none is editable.
+        var box = new ComboBox { Header = "Сотрудник", ItemsSource = people, DisplayMemberPath = "FullName", SelectedItem = personId.HasValue ? people.FirstOrDefault(e => e.Id == personId) : people.FirstOrDefault(e => e.Id == Viewer.Id) ?? people.FirstOrDefault(), HorizontalAlignment = HorizontalAlignment.Stretch };
         // When a person is given, the picker is skipped and the preselected entry is used, which
         // is null if that person is not editable.
         if (!personId.HasValue && await Dialog("Выберите сотрудника", box, "Далее").ShowAsync() != ContentDialogResult.Primary) return;

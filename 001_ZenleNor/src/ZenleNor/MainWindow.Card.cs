@@ -91,7 +91,7 @@ public sealed partial class MainWindow
         c.error = Err();
         c.name = Txt(person.FullName); c.position = Txt(person.Position); c.color = Txt(person.Color); c.notes = Txt(person.Notes);
         c.phone = Txt(person.MobilePhone); c.extension = Txt(person.InternalPhone); c.photo = Txt(person.Photo);
-        c.department = BoundBox(App.Data.Departments.Where(d => d.Id == person.DepartmentId || AccessPolicy.CanManageEmployees(App.Data, viewer!, d.Id) && c.manager).OrderBy(d => d.Name).ToArray(), "Name", d => d.Id == person.DepartmentId, box => box.IsEnabled = c.manager);
+        c.department = BoundBox(App.Data.Departments.Where(d => d.Id == person.DepartmentId || c.manager && AccessPolicy.CanManageEmployees(App.Data, viewer!, d.Id)).OrderBy(d => d.Name).ToArray(), "Name", d => d.Id == person.DepartmentId, box => box.IsEnabled = c.manager);
         c.hire = DateFieldAllowEmpty(person.HireDate);
         c.annual = new NumberBox { Value = person.AnnualLeaveDays, Minimum = 0, Maximum = 365, SpinButtonPlacementMode = NumberBoxSpinButtonPlacementMode.Inline };
         c.additional = new NumberBox { Value = person.AdditionalLeaveDays, Minimum = 0, Maximum = 365, SpinButtonPlacementMode = NumberBoxSpinButtonPlacementMode.Inline };

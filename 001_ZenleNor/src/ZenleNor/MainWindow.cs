@@ -158,10 +158,12 @@ public sealed partial class MainWindow : Window
             // Consolidating leaders may change the data on load. If writing it fails, the backup
             // is restored so memory keeps matching the file on disk.
             var repair=App.Data.ConsolidateDepartmentLeaders();
-            if(repair.Changed)
+            // Shared colours are resolved too; they are not undone when the write fails.
+            var recolored=EmployeeColors.ResolveCollisions(App.Data);
+            if(repair.Changed||recolored)
             {
                 try{await App.Store.WriteAsync(App.Data);}
-                catch(Exception exception){App.Store.Log(exception);App.Data.RestorePersonnelChange(repair.Backup!);}
+                catch(Exception exception){App.Store.Log(exception);if(repair.Changed)App.Data.RestorePersonnelChange(repair.Backup!);}
             }
             await App.EnsureOrganizationNameLoadedAsync();Refresh();
         };
