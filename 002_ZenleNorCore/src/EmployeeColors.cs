@@ -22,7 +22,7 @@ public static class EmployeeColors
         {
             if (!used.Add(employee.Color))
             {
-                employee.Color = NearestAvailable(employee.Color, used);
+                employee.Color = NearestAvailable(employee.Color, used.Concat(data.Employees.Select(e => e.Color)));
                 used.Add(employee.Color);
                 changed = true;
             }

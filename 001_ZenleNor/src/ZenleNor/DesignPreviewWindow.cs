@@ -59,7 +59,7 @@ namespace ZenleNor
             var compact = Root.ActualWidth < 960;
             SidebarColumn.Width = compact ? new(0) : new(1, GridUnitType.Star);
             Grid.SetColumn(Sidebar, compact ? 1 : 0);
-            Grid.SetRow(MainContent, compact ? 1 : 0);
+            Grid.SetRow(Sidebar, compact ? 1 : 0);
             Page.Padding = new(compact ? 16 : 32, 24, compact ? 16 : 32, 24);
         }
 

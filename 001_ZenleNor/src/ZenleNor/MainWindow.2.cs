@@ -92,6 +92,8 @@ public sealed partial class MainWindow
         TextBox photo;
         var avatar = new PersonPicture() { Width = 236, Height = 172, DisplayName = person.FullName, ProfilePicture = null, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(30, 34, 30, 22) };
         var headerAvatar = new PersonPicture { DisplayName = person.FullName, Width = 52, Height = 52 };
+        var photoFile = person.Photo is null ? null : Path.Combine(Path.GetDirectoryName(App.Store!.FilePath)!, "Avatars", person.Photo);
+        if (File.Exists(photoFile)) avatar.ProfilePicture = headerAvatar.ProfilePicture = new BitmapImage(new Uri(photoFile));
         var error = Err();
         // async void is intended here. Exceptions from the action, or from the reload that follows
         // it, never escape; they are shown in the card's error text instead.

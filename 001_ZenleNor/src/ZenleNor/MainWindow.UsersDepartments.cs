@@ -36,8 +36,8 @@ public sealed partial class MainWindow
             await AlertAsync("Подразделение существует", "На выбранном уровне уже есть подразделение с таким названием.");
             return;
         }
-        // Order is set to the current count, so a new department goes after all existing ones.
-        var department = new Department { Name = name.Text.Trim(), Type = (DepartmentType)type.SelectedIndex, ParentId = parentId, Order = App.Data.Departments.Count };
+        // Order is one above the highest, so a new department goes after all existing ones.
+        var department = new Department { Name = name.Text.Trim(), Type = (DepartmentType)type.SelectedIndex, ParentId = parentId, Order = App.Data.Departments.Select(d => d.Order + 1).DefaultIfEmpty().Max() };
         App.Data.Departments.Add(department);
         App.Changed(null, "Создано подразделение", department.Name);
     }

@@ -271,7 +271,7 @@ public sealed partial class MainWindow
             var file = Path.Combine(AppContext.BaseDirectory, "performance-test.csv");
             File.AppendAllText(file, $"{DateTime.Now:O},{action},{milliseconds.ToString("F2", System.Globalization.CultureInfo.InvariantCulture)},{rebuiltMonths}\n");
         }
-        catch (IOException) { }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
     }
 
     private void ResizeGrip_PointerEntered(object sender, PointerRoutedEventArgs e)
