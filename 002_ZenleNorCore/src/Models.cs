@@ -5,7 +5,7 @@ namespace ZenleNor.Core;
 /// <summary>
 /// The default version matches CurrentVersion, so new data does not need upgrading.
 /// </summary>
-public sealed class DataMeta { public int Version { get; set; } = 3; public DateTimeOffset UpdatedAt { get; set; } = DateTimeOffset.UtcNow; }
+public sealed class DataMeta { public int Version { get; set; } = PlannerData.CurrentVersion; public DateTimeOffset UpdatedAt { get; set; } = DateTimeOffset.UtcNow; }
 /// <summary>
 /// Root object for the whole planner. Allocations, sick leave and balance adjustments refer to
 /// people, leaves and work years by Id rather than holding them.

@@ -15,7 +15,7 @@ public static class OrganizationStructure
     /// </summary>
     public static void Upgrade(PlannerData data)
     {
-        if (data.Meta.Version >= 3) return;
+        if (data.Meta.Version >= PlannerData.CurrentVersion) return;
         PlannerValidation.Validate(data); // Старый файл проверяется той же строгой проверкой до любой записи.
         // Validation must pass both before and after the version is raised; a failure stops the
         // upgrade.

@@ -103,7 +103,7 @@ internal static class DataMigration
         node["workYears"] = new JsonArray();
         node["balanceAdjustments"] = JsonSerializer.SerializeToNode(adjustments, options);
         node["leaveAllocations"] = new JsonArray();
-        node["meta"]!["version"] = 3;
+        node["meta"]!["version"] = PlannerData.CurrentVersion;
         var data = JsonSerializer.Deserialize<PlannerData>(node, options) ?? throw new InvalidDataException("Пустые данные миграции.");
         // Entries with no actor name get the matching employee's full name, or the system name
         // when the actor id matches nobody.

@@ -13,7 +13,7 @@ public static class PlannerValidation
             throw new InvalidDataException("Версия файла некорректна.");
         // Versions 0 to 3 load. Newer files raise an IOException subtype so callers can prompt for
         // an update.
-        if (data.Meta.Version > 3)
+        if (data.Meta.Version > PlannerData.CurrentVersion)
             throw new FutureVersionException(data.Meta.Version);
         if (data.Departments is null || data.Employees is null || data.Vacations is null || data.Audit is null)
             throw new InvalidDataException("В файле отсутствуют обязательные разделы.");

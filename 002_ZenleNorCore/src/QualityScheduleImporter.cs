@@ -29,7 +29,7 @@ public static class QualityScheduleImporter
         var data = new PlannerData();
         var warnings = new List<string>();
 
-        var service = AddDepartment(data, "Руководство службы качества", DepartmentType.Enterprise, null, 0);
+        var service = AddDepartment(data, OrganizationStructure.RootName, DepartmentType.Enterprise, null, 0);
         var otk = AddDepartment(data, "ОТК", DepartmentType.Department, service.Id, 1);
         var directDepartments = new Dictionary<string, Department>(StringComparer.OrdinalIgnoreCase)
         {
