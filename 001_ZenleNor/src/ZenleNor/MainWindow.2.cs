@@ -112,7 +112,7 @@ public sealed partial class MainWindow
             }
             catch (Exception ex)
             {
-                error!.Text = ex.Message;
+                error.Text = ex.Message;
             }
         }
         var photoButtons = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
@@ -143,12 +143,12 @@ public sealed partial class MainWindow
         var annual = new NumberBox { Value = person.AnnualLeaveDays, Minimum = 0, SpinButtonPlacementMode = NumberBoxSpinButtonPlacementMode.Inline };
         var additional = new NumberBox { Value = person.AdditionalLeaveDays, Minimum = 0, SpinButtonPlacementMode = NumberBoxSpinButtonPlacementMode.Inline };
         // The newer card's closure saves the fields and splits or deletes a vacation.
-        var card = new bk { qc = this, person = person, tabs = tabs, name = name, department = department, color = color, hire = hire, position = position, notes = notes, role = role, annual = annual, additional = additional, phone = phone, extension = extension, photo = photo, error = error, manager = manager };
+        var card = new EmployeeCard { window = this, person = person, tabs = tabs, name = name, department = department, color = color, hire = hire, position = position, notes = notes, role = role, annual = annual, additional = additional, phone = phone, extension = extension, photo = photo, error = error, manager = manager };
         void Save()
         {
             error.Text = "";
             // The fields are checked and saved as the card saves them; the card closes after a save.
-            Action(() => { card.rk(); return Task.CompletedTask; });
+            Action(() => { card.Save(); return Task.CompletedTask; });
         }
         // Save, delete and the photo controls are shown only to viewers who may manage the
         // employee's department. Other viewers get the read-only fields below.
@@ -242,12 +242,12 @@ public sealed partial class MainWindow
                 if (editable)
                     leaveRows.Children.Add(ActionButton("Изменить отпуск / распределение", () => Action(() => EditLeaveAsync(person, leave))));
                 if (editable && !leave.IsArchived)
-                    leaveRows.Children.Add(ActionButton("Разделить период / удалить день…", () => Action(() => new bl { leave = leave, ro = card }.rw())));
+                    leaveRows.Children.Add(ActionButton("Разделить период / удалить день…", () => Action(() => new VacationRow { leave = leave, card = card }.SplitAsync())));
                 // The card is closed before jumping to the calendar, since the overlay hides the
                 // rest of the window.
                 leaveRows.Children.Add(ActionButton("Показать в календаре", () => { Close(); ShowVacation(leave); }));
                 if (editable)
-                    leaveRows.Children.Add(ActionButton("Удалить отпуск…", () => Action(() => new bl { leave = leave, ro = card }.rz())));
+                    leaveRows.Children.Add(ActionButton("Удалить отпуск…", () => Action(() => new VacationRow { leave = leave, card = card }.DeleteAsync())));
             }
             if (leaveRows.Children.Count == 0)
                 leaveRows.Children.Add(Label("Отпусков нет"));

@@ -16,14 +16,14 @@ namespace ZenleNor;
 
 public sealed partial class MainWindow : Window
 {
-    private sealed partial class bk
+    private sealed partial class EmployeeCard
     {
         /// <summary>
         /// Keeps a vacation when it belongs to this person and, if the year box parses as a number
         /// y, it overlaps that year (From.Year &lt;= y &lt;= To.Year). Non-numeric or empty text
         /// shows all of the person's vacations.
         /// </summary>
-        internal bool qx(Vacation v)
+        internal bool ShowsVacation(Vacation v)
         {
             if (v.PersonId == person.Id)
             {
@@ -43,62 +43,59 @@ public sealed partial class MainWindow : Window
             return false;
         }
 
-        internal void qy(object a, TextChangedEventArgs c)
+        internal void Year_TextChanged(object sender, TextChangedEventArgs e)
         {
-            qw();
+            RefreshVacations();
         }
 
-        internal void qz()
+        internal void AddVacation()
         {
-            // The delegate is created on first use and cached in qf, so repeated clicks reuse the
-            // same instance.
-            qp(qf ?? (qf = new Func<Task>(ra)));
+            Run(AddVacationAsync);
         }
 
-        internal Task ra()
+        internal Task AddVacationAsync()
         {
-            return qc.EditLeaveAsync(person);
+            return window.EditLeaveAsync(person);
         }
 
-        internal void rb()
+        internal void AdjustBalance()
         {
-            qp(qg ?? (qg = new Func<Task>(rc)));
+            Run(AdjustBalanceAsync);
         }
 
-        internal Task rc()
+        internal Task AdjustBalanceAsync()
         {
-            return qc.AddPayrollAdjustmentAsync(person);
+            return window.AddPayrollAdjustmentAsync(person);
         }
 
-        internal void rd()
+        internal void EditWorkYears()
         {
-            qp(qh ?? (qh = new Func<Task>(re)));
+            Run(EditWorkYearsAsync);
         }
 
-        internal Task re()
+        internal Task EditWorkYearsAsync()
         {
-            return qc.EditWorkYear(person);
+            return window.EditWorkYear(person);
         }
 
-        internal void rf()
+        internal void RefreshSickLeaves()
         {
-            var filter = new bn();
-            filter.sc = this;
+            var filter = new SickLeaveFilter();
+            filter.card = this;
             sickRows.Children.Clear();
             // The year is kept only within 1–9999, because the DateOnly constructor below throws
             // outside that range. Anything else means no year filter.
-            filter.y = ((int.TryParse(sickYear.Text, out var result) && result >= 1 && result <= 9999) ? ((int?)result) : null);
+            filter.year = int.TryParse(sickYear.Text, out var result) && result >= 1 && result <= 9999 ? result : null;
             // Without a year, the statistics span DateOnly.MinValue to MaxValue, i.e. all of the
             // person's sick leaves.
-            var (value, value2) = AbsenceMath.Statistics(App.Data.SickLeaves, person.Id, filter.y.HasValue ? new DateOnly(filter.y.Value, 1, 1) : DateOnly.MinValue, filter.y.HasValue ? new DateOnly(filter.y.Value, 12, 31) : DateOnly.MaxValue);
-            sickRows.Children.Add(MainWindow.Label($"Случаев: {value} · календарных дней: {value2}"));
+            var (count, days) = AbsenceMath.Statistics(App.Data.SickLeaves, person.Id, filter.year.HasValue ? new DateOnly(filter.year.Value, 1, 1) : DateOnly.MinValue, filter.year.HasValue ? new DateOnly(filter.year.Value, 12, 31) : DateOnly.MaxValue);
+            sickRows.Children.Add(MainWindow.Label($"Случаев: {count} · календарных дней: {days}"));
             // Newest sick leave first. The filter is the same overlap rule as the vacation list.
-            using var enumerator = App.Data.SickLeaves.Where(filter.sd ?? (filter.sd = new Func<SickLeave, bool>(filter.se))).OrderByDescending<SickLeave, DateOnly>((SickLeave s) => s.From).GetEnumerator();
-            while (enumerator.MoveNext())
+            foreach (var sick in App.Data.SickLeaves.Where(filter.Matches).OrderByDescending(s => s.From))
             {
-                var row = new bo();
-                row.sf = filter;
-                row.sick = enumerator.Current;
+                var row = new SickLeaveRow();
+                row.filter = filter;
+                row.sick = sick;
                 sickRows.Children.Add(MainWindow.Label($"{row.sick.From:dd.MM.yyyy} — {row.sick.To:dd.MM.yyyy} · {row.sick.CalendarDays} дн. {(row.sick.IsArchived ? "Архив" : "")}\n{row.sick.Note}"));
                 // On a read-only card the rows are listed without edit or delete buttons.
                 if (!editable)
@@ -106,46 +103,39 @@ public sealed partial class MainWindow : Window
                     continue;
                 }
 
-                sickRows.Children.Add(MainWindow.ActionButton("Изменить больничный", new Action(row.si)));
-                sickRows.Children.Add(MainWindow.ActionButton("Удалить больничный…", new Action(row.sk)));
+                sickRows.Children.Add(MainWindow.ActionButton("Изменить больничный", row.Edit));
+                sickRows.Children.Add(MainWindow.ActionButton("Удалить больничный…", row.Delete));
             }
         }
 
-        internal void rg(object a, TextChangedEventArgs c)
+        internal void SickYear_TextChanged(object sender, TextChangedEventArgs e)
         {
-            rf();
+            RefreshSickLeaves();
         }
 
-        internal void rh()
+        internal void AddSickLeave()
         {
-            qp(qi ?? (qi = new Func<Task>(ri)));
+            Run(AddSickLeaveAsync);
         }
 
-        internal Task ri()
+        internal Task AddSickLeaveAsync()
         {
-            return qc.EditSickLeave(person);
+            return window.EditSickLeave(person);
         }
 
         /// <summary>
         /// Audit entries without a PersonId never match any employee.
         /// </summary>
-        internal bool rj(AuditEntry a)
+        internal bool IsAboutPerson(AuditEntry a)
         {
-            var personId = a.PersonId;
-            var guid = person.Id;
-            if (!personId.HasValue)
-            {
-                return false;
-            }
-
-            return personId.GetValueOrDefault() == guid;
+            return a.PersonId == person.Id;
         }
 
-        internal void rk()
+        internal void Save()
         {
             // Rejects a blank name, no department, a bad colour, invalid day norms, a hire date
             // after today, or a non-portable photo path. A blank photo is checked as null.
-            if (!string.IsNullOrWhiteSpace(name.Text) && department.SelectedItem is Department dep && PlannerValidation.IsColor(color.Text) && DesignPreviewWindow.ValidDays(annual.Value) && DesignPreviewWindow.ValidDays(additional.Value) && !(hire.Date?.Date > DateTime.Today) && PlannerValidation.IsPortablePhoto((string.IsNullOrWhiteSpace(photo.Text) ? null : photo.Text.Trim())))
+            if (!string.IsNullOrWhiteSpace(name.Text) && department.SelectedItem is Department dep && PlannerValidation.IsColor(color.Text) && DesignPreviewWindow.ValidDays(annual.Value) && DesignPreviewWindow.ValidDays(additional.Value) && !(hire.Date?.Date > DateTime.Today) && PlannerValidation.IsPortablePhoto(string.IsNullOrWhiteSpace(photo.Text) ? null : photo.Text.Trim()))
             {
                 // Snapshot taken before any assignment, so the audit record can show the state
                 // before the edit.
@@ -155,7 +145,7 @@ public sealed partial class MainWindow : Window
                 {
                     // Full names must be unique within a department, compared trimmed and
                     // case-insensitively, ignoring this employee.
-                    if (App.Data.Employees.Any((Employee p) => p.Id != person.Id && p.DepartmentId == dep.Id && p.FullName.Equals(name.Text.Trim(), StringComparison.OrdinalIgnoreCase)))
+                    if (App.Data.Employees.Any(p => p.Id != person.Id && p.DepartmentId == dep.Id && p.FullName.Equals(name.Text.Trim(), StringComparison.OrdinalIgnoreCase)))
                     {
                         error.Text = "В подразделении уже есть сотрудник с таким ФИО.";
                         tabs.SelectedIndex = 0;
@@ -175,7 +165,7 @@ public sealed partial class MainWindow : Window
                     person.DepartmentId = dep.Id;
                     // Only the calendar date of the picker value is kept; the time of day is
                     // dropped.
-                    person.HireDate = hire.Date?.DateTime is { } dateTime ? new DateOnly(dateTime.Year, dateTime.Month, dateTime.Day) : ((DateOnly?)null);
+                    person.HireDate = hire.Date?.DateTime is { } dateTime ? new DateOnly(dateTime.Year, dateTime.Month, dateTime.Day) : null;
                     person.Color = color.Text;
                     person.Notes = notes.Text;
                     person.AnnualLeaveDays = (int)annual.Value;
@@ -184,16 +174,16 @@ public sealed partial class MainWindow : Window
                     {
                         // Index 0 means no role, and index n maps to EmployeeRole n-1. For
                         // example, index 2 gives (EmployeeRole)1.
-                        person.ManagementRole = ((role.SelectedIndex == 0) ? null : new EmployeeRole?((EmployeeRole)(role.SelectedIndex - 1)));
+                        person.ManagementRole = role.SelectedIndex == 0 ? null : (EmployeeRole)(role.SelectedIndex - 1);
                     }
                 }
 
                 person.MobilePhone = phone.Text.Trim();
-                person.InternalPhone = @extension.Text.Trim();
-                person.Photo = (string.IsNullOrWhiteSpace(photo.Text) ? null : photo.Text.Trim());
+                person.InternalPhone = extension.Text.Trim();
+                person.Photo = string.IsNullOrWhiteSpace(photo.Text) ? null : photo.Text.Trim();
                 // The audit record carries the JSON of the person before and after the edit.
                 App.Changed(person.Id, "Изменена карточка сотрудника", $"{person.FullName}. До: {json}. После: {JsonSerializer.Serialize(person)}");
-                ql();
+                Close();
             }
             else
             {
@@ -202,14 +192,14 @@ public sealed partial class MainWindow : Window
             }
         }
 
-        internal void rl(object a, SelectionChangedEventArgs c)
+        internal void Tabs_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             // SelectedIndex is -1 when nothing is selected, so the clamp stores 0 instead. The
             // stored tab is kept within 0–4.
-            qc._employeeTabs[person.Id] = Math.Clamp(tabs.SelectedIndex, 0, 4);
+            window._employeeTabs[person.Id] = Math.Clamp(tabs.SelectedIndex, 0, 4);
         }
 
-        internal void rm(object a, RoutedEventArgs c)
+        internal void Overlay_Loaded(object sender, RoutedEventArgs e)
         {
             if (tabs.SelectedIndex == 0)
             {
@@ -221,9 +211,9 @@ public sealed partial class MainWindow : Window
             }
         }
 
-        internal void rn()
+        internal void FocusFirstField()
         {
-            if (qc._cardOpen)
+            if (window._cardOpen)
             {
                 if (tabs.SelectedIndex == 0)
                 {
@@ -238,11 +228,11 @@ public sealed partial class MainWindow : Window
 
         /// <summary>
         /// async void so it can serve as a button handler. Exceptions are logged and shown rather
-        /// than propagated. ql runs before the action starts.
+        /// than propagated. Close runs before the action starts.
         /// </summary>
-        internal async void qp(Func<Task> action)
+        internal async void Run(Func<Task> action)
         {
-            ql();
+            Close();
             try
             {
                 await action();
@@ -250,46 +240,42 @@ public sealed partial class MainWindow : Window
             catch (Exception ex)
             {
                 App.Store.Log(ex);
-                await qc.AlertAsync("Не удалось выполнить действие", ex.Message);
+                await window.AlertAsync("Не удалось выполнить действие", ex.Message);
             }
 
             // The card is reopened, even after an error, only if the person still exists, for
             // example not after a deletion.
             if (App.Data.Employees.Contains(person))
             {
-                await qc.ShowEmployeeAsync(person);
+                await window.ShowEmployeeAsync(person);
             }
         }
     }
 
-    private sealed class bl
+    private sealed class VacationRow
     {
         public Vacation leave;
-        public bk ro;
-        public Func<Task> rp;
-        public Func<Task> rq;
-        public Predicate<LeaveAllocation> rr;
-        public Func<Task> rs;
-        public bl()
+        public EmployeeCard card;
+        public VacationRow()
         {
         }
 
-        internal void rt()
+        internal void Edit()
         {
-            ro.qp(rp ?? (rp = new Func<Task>(ru)));
+            card.Run(EditAsync);
         }
 
-        internal Task ru()
+        internal Task EditAsync()
         {
-            return ro.qc.EditLeaveAsync(ro.person, leave);
+            return card.window.EditLeaveAsync(card.person, leave);
         }
 
-        internal void rv()
+        internal void Split()
         {
-            ro.qp(rq ?? (rq = new Func<Task>(rw)));
+            card.Run(SplitAsync);
         }
 
-        internal async Task rw()
+        internal async Task SplitAsync()
         {
             var datePicker = DateField("Дата разделения / удаляемый день", leave.From);
             var checkBox = new CheckBox();
@@ -301,46 +287,45 @@ public sealed partial class MainWindow : Window
             stackPanel.Children.Add(datePicker);
             stackPanel.Children.Add(checkBox);
             // Cancelling the dialog or leaving the date empty changes nothing.
-            if (await ro.qc.Dialog("Разделение отпуска", stackPanel, "Сохранить").ShowAsync() != ContentDialogResult.Primary || !datePicker.Date.HasValue)
+            if (await card.window.Dialog("Разделение отпуска", stackPanel, "Сохранить").ShowAsync() != ContentDialogResult.Primary || !datePicker.Date.HasValue)
             {
                 return;
             }
 
-            var value = datePicker.Date.Value;
-            var value2 = DateOnly.FromDateTime(value.DateTime);
+            var day = DateOnly.FromDateTime(datePicker.Date.Value.DateTime);
             // The chosen day must lie inside this vacation before it is removed or split at.
-            if (!CalendarMath.Contains(leave, value2))
+            if (!CalendarMath.Contains(leave, day))
             {
-                await ro.qc.AlertAsync("Дата вне периода", "Выберите день внутри отпуска.");
+                await card.window.AlertAsync("Дата вне периода", "Выберите день внутри отпуска.");
                 return;
             }
 
             if (checkBox.IsChecked == true)
             {
-                LeaveEditing.RemoveDay(App.Data, leave, value2);
+                LeaveEditing.RemoveDay(App.Data, leave, day);
             }
             else
             {
-                LeaveEditing.SplitAt(App.Data, leave, value2);
+                LeaveEditing.SplitAt(App.Data, leave, day);
             }
 
-            App.Changed(ro.person.Id, "Разделён отпуск", $"{leave.From:d} — {leave.To:d}, дата {value2:d}, удаление дня: {checkBox.IsChecked == true}");
+            App.Changed(card.person.Id, "Разделён отпуск", $"{leave.From:d} — {leave.To:d}, дата {day:d}, удаление дня: {checkBox.IsChecked == true}");
         }
 
-        internal void rx()
+        internal void ShowInCalendar()
         {
-            ro.ql();
-            ro.qc.ShowVacation(leave);
+            card.Close();
+            card.window.ShowVacation(leave);
         }
 
-        internal void ry()
+        internal void Delete()
         {
-            ro.qp(rs ?? (rs = new Func<Task>(rz)));
+            card.Run(DeleteAsync);
         }
 
-        internal async Task rz()
+        internal async Task DeleteAsync()
         {
-            if (!await ro.qc.ConfirmAsync("Удалить отпуск?", $"{leave.From:d} — {leave.To:d}"))
+            if (!await card.window.ConfirmAsync("Удалить отпуск?", $"{leave.From:d} — {leave.To:d}"))
             {
                 return;
             }
@@ -348,46 +333,42 @@ public sealed partial class MainWindow : Window
             // Allocations pointing at this vacation's Id are removed with it, so none refer to a
             // missing vacation.
             App.Data.Vacations.Remove(leave);
-            var list = App.Data.LeaveAllocations;
-            list.RemoveAll(rr ?? (rr = new Predicate<LeaveAllocation>(sa)));
-            App.Changed(ro.person.Id, "Удалён отпуск", $"{leave.From:d} — {leave.To:d}");
+            App.Data.LeaveAllocations.RemoveAll(IsAllocationOfLeave);
+            App.Changed(card.person.Id, "Удалён отпуск", $"{leave.From:d} — {leave.To:d}");
         }
 
-        internal bool sa(LeaveAllocation a)
+        internal bool IsAllocationOfLeave(LeaveAllocation a)
         {
             return a.VacationId == leave.Id;
         }
     }
 
-    private sealed class bm
+    private sealed class BalanceTypeFilter
     {
         public LeaveType type;
-        internal bool sb(BalanceLine l)
+        internal bool Matches(BalanceLine l)
         {
             return l.Type == type;
         }
     }
 
-    private sealed class bn
+    private sealed class SickLeaveFilter
     {
-        public int? y;
-        public bk sc;
-        public Func<SickLeave, bool> sd;
-        public bn()
+        public int? year;
+        public EmployeeCard card;
+        public SickLeaveFilter()
         {
         }
 
-        internal bool se(SickLeave s)
+        internal bool Matches(SickLeave s)
         {
-            if (s.PersonId == sc.person.Id)
+            if (s.PersonId == card.person.Id)
             {
-                if (y.HasValue)
+                if (year.HasValue)
                 {
-                    if (s.From.Year <= y.GetValueOrDefault() & y.HasValue)
+                    if (s.From.Year <= year.Value)
                     {
-                        var num = s.To.Year;
-                        var nullable = y;
-                        return num >= nullable.GetValueOrDefault() & nullable.HasValue;
+                        return s.To.Year >= year.Value;
                     }
 
                     return false;
@@ -400,25 +381,23 @@ public sealed partial class MainWindow : Window
         }
     }
 
-    private sealed partial class bo
+    private sealed partial class SickLeaveRow
     {
         public SickLeave sick;
-        public bn sf;
-        public Func<Task> sg;
-        public Func<Task> sh;
-        internal void si()
+        public SickLeaveFilter filter;
+        internal void Edit()
         {
-            sf.sc.qp(sg ?? (sg = new Func<Task>(sj)));
+            filter.card.Run(EditAsync);
         }
 
-        internal Task sj()
+        internal Task EditAsync()
         {
-            return sf.sc.qc.EditSickLeave(sf.sc.person, sick);
+            return filter.card.window.EditSickLeave(filter.card.person, sick);
         }
 
-        internal void sk()
+        internal void Delete()
         {
-            sf.sc.qp(sh ?? (sh = new Func<Task>(sl)));
+            filter.card.Run(DeleteAsync);
         }
     }
 }
