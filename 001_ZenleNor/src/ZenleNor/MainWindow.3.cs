@@ -91,13 +91,13 @@ public sealed partial class MainWindow : Window
             Root.Loaded += loaded;
             await ready.Task;
         }
-        var d = new ContentDialog { Title = title, Content = message, CloseButtonText = "Понятно", XamlRoot = Root.XamlRoot };
-        await d.ShowAsync();
+        var dialog = new ContentDialog { Title = title, Content = message, CloseButtonText = "Понятно", XamlRoot = Root.XamlRoot };
+        await dialog.ShowAsync();
     }
     async Task<bool> ConfirmAsync(string title, string message)
     {
         // Cancel is the default button, so pressing Enter does not confirm by accident.
-        var d = new ContentDialog { Title = title, Content = message, PrimaryButtonText = "Продолжить", CloseButtonText = "Отмена", DefaultButton = ContentDialogButton.Close, XamlRoot = Root.XamlRoot };
-        return await d.ShowAsync() == ContentDialogResult.Primary;
+        var dialog = new ContentDialog { Title = title, Content = message, PrimaryButtonText = "Продолжить", CloseButtonText = "Отмена", DefaultButton = ContentDialogButton.Close, XamlRoot = Root.XamlRoot };
+        return await dialog.ShowAsync() == ContentDialogResult.Primary;
     }
 }

@@ -37,7 +37,7 @@ public sealed partial class MainWindow
     /// <summary>
     /// HTML-encodes the text before it is inserted into markup.
     /// </summary>
-    internal static string eq(string value) => System.Net.WebUtility.HtmlEncode(value);
+    internal static string HtmlEncode(string value) => System.Net.WebUtility.HtmlEncode(value);
     private sealed record TeamRow(Func<UIElement> Create);
     /// <summary>
     /// Each row element comes from its own TeamRow delegate. RecycleElement keeps nothing, so a
@@ -52,7 +52,6 @@ public sealed partial class MainWindow
     /// Null, empty or whitespace-only input becomes the placeholder "не указан"; any other text is
     /// returned unchanged.
     /// </summary>
-    internal static string es(string value) => string.IsNullOrWhiteSpace(value) ? "не указан" : value;
-    private static readonly CultureInfo Ru = CultureInfo.GetCultureInfo("ru-RU");
+    internal static string DisplayValue(string value) => string.IsNullOrWhiteSpace(value) ? "не указан" : value;
     private static readonly CultureInfo Russian = CultureInfo.GetCultureInfo("ru-RU");
 }

@@ -14,16 +14,16 @@ namespace ZenleNor;
 
 public sealed partial class MainWindow : Window
 {
-        private async void ExportReport_Click(object s, RoutedEventArgs e)
+        private async void ExportReport_Click(object sender, RoutedEventArgs e)
         {
-            var r = await ChooseReportAsync();
-            if (r is null) return;
-            var p = new FileSavePicker { SuggestedFileName = r.Title };
-            p.FileTypeChoices.Add("Книга Excel", [".xlsx"]);
+            var report = await ChooseReportAsync();
+            if (report is null) return;
+            var picker = new FileSavePicker { SuggestedFileName = report.Title };
+            picker.FileTypeChoices.Add("Книга Excel", [".xlsx"]);
             // Pickers in a desktop WinUI app need the window handle, or they fail to open.
-            InitializeWithWindow.Initialize(p, WindowNative.GetWindowHandle(this));
-            var f = await p.PickSaveFileAsync(); if (f is null) return;
-            try { SpreadsheetExporter.Export(f.Path, r.Rows, App.OrganizationName + " · " + r.Title, r.Headers); StatusText.Text = "Экспорт Excel: " + f.Path; }
+            InitializeWithWindow.Initialize(picker, WindowNative.GetWindowHandle(this));
+            var file = await picker.PickSaveFileAsync(); if (file is null) return;
+            try { SpreadsheetExporter.Export(file.Path, report.Rows, App.OrganizationName + " · " + report.Title, report.Headers); StatusText.Text = "Экспорт Excel: " + file.Path; }
             catch (Exception ex) { App.Store.Log(ex); await AlertAsync("Не удалось экспортировать Excel", ex.Message); }
         }
         private async Task ImportAsync()
@@ -31,26 +31,26 @@ public sealed partial class MainWindow : Window
             // The _fileOperation flag blocks a second import while one is running. It is set only
             // after a file is picked, so cancelling the picker leaves it clear.
             if (_fileOperation) return;
-            var p = new FileOpenPicker { FileTypeFilter = { ".json", ".docx" } };
-            InitializeWithWindow.Initialize(p, WindowNative.GetWindowHandle(this));
-            var f = await p.PickSingleFileAsync();
-            if (f is null) return;
+            var picker = new FileOpenPicker { FileTypeFilter = { ".json", ".docx" } };
+            InitializeWithWindow.Initialize(picker, WindowNative.GetWindowHandle(this));
+            var file = await picker.PickSingleFileAsync();
+            if (file is null) return;
             _fileOperation = true;
             try
             {
                 // A Word vacation schedule is read by the importer and then goes the same way as a
                 // data file.
-                var schedule = f.FileType.Equals(".docx", StringComparison.OrdinalIgnoreCase) ? QualityScheduleImporter.Import(f.Path) : null;
-                var incoming = schedule?.Data ?? await DataStore.ReadAsync(f.Path);
-                var d = new ContentDialog
+                var schedule = file.FileType.Equals(".docx", StringComparison.OrdinalIgnoreCase) ? QualityScheduleImporter.Import(file.Path) : null;
+                var incoming = schedule?.Data ?? await DataStore.ReadAsync(file.Path);
+                var dialog = new ContentDialog
                 {
                     Title = "Импорт JSON",
                     Content = $"Сотрудников: {incoming.Employees.Count}, отпусков: {incoming.Vacations.Count}, больничных: {incoming.SickLeaves.Count}. Перед записью создаётся проверенная резервная копия.",
                     PrimaryButtonText = "Заменить", SecondaryButtonText = "Объединить", CloseButtonText = "Отмена",
                     XamlRoot = Root.XamlRoot, DefaultButton = ContentDialogButton.Close
                 };
-                if (schedule is not null) d.Content = new ScrollViewer { MaxHeight = 420, Content = Label($"{d.Content}\nПредупреждения ({schedule.Warnings.Count}):\n{string.Join("\n", schedule.Warnings)}") };
-                var mode = await d.ShowAsync(); if (mode == ContentDialogResult.None) return;
+                if (schedule is not null) dialog.Content = new ScrollViewer { MaxHeight = 420, Content = Label($"{dialog.Content}\nПредупреждения ({schedule.Warnings.Count}):\n{string.Join("\n", schedule.Warnings)}") };
+                var mode = await dialog.ShowAsync(); if (mode == ContentDialogResult.None) return;
                 if (mode == ContentDialogResult.Secondary)
                 {
                     // Merging needs the current data. In read-only mode only a full replace is

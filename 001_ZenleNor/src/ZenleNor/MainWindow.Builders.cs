@@ -127,7 +127,7 @@ internal static class CardLayout
 
     public static TextBox Txt(string? text) => new() { Text = text ?? "", HorizontalAlignment = HorizontalAlignment.Stretch };
 
-    public static TextBlock Read(string label, string? value) => MainWindow.Label($"{label}: {MainWindow.es(value ?? "")}");
+    public static TextBlock Read(string label, string? value) => MainWindow.Label($"{label}: {MainWindow.DisplayValue(value ?? "")}");
 
     public static TextBlock Err() => new() { Foreground = (Brush)Application.Current.Resources["Dortanex.Danger"], TextWrapping = TextWrapping.Wrap };
 

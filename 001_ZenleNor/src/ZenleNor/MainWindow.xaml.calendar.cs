@@ -20,7 +20,7 @@ public sealed partial class MainWindow
     private void RenderCalendar()
     {
         if (MonthsGrid is null) return;
-        var sw = Stopwatch.StartNew();
+        var watch = Stopwatch.StartNew();
         var rendered = 0;
         var visibleVacations = VisibleVacations();
         var employeesById = App.Data.Employees.ToDictionary(e => e.Id);
@@ -96,7 +96,7 @@ public sealed partial class MainWindow
             rendered++;
         }
         LayoutCalendar();
-        RecordPerformance("calendar", sw.Elapsed.TotalMilliseconds, rendered);
+        RecordPerformance("calendar", watch.Elapsed.TotalMilliseconds, rendered);
     }
 
     private void RenderDepartmentTimeline(IReadOnlyList<Vacation> vacations, IReadOnlyDictionary<Guid, Employee> employees)

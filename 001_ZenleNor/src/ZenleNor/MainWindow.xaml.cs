@@ -159,7 +159,7 @@ public sealed partial class MainWindow
         ProfileDetails.Text = person is null ? "Выберите пользователя в верхней панели"
             : person.Position + " · " + App.Data.Departments.FirstOrDefault(d => d.Id == person.DepartmentId)?.Name;
         ProfileContacts.Text = person is null ? "Откройте карточку по имени в дереве команды"
-            : "Мобильный: " + es(person.MobilePhone) + " · Внутренний: " + es(person.InternalPhone);
+            : "Мобильный: " + DisplayValue(person.MobilePhone) + " · Внутренний: " + DisplayValue(person.InternalPhone);
         var balance = person is null ? null : LeaveBalance.Calculate(App.Data, person, new DateOnly(_year, 12, 31));
         // The balance is shown only if the person has a hire date or at least one work year.
         // Otherwise a dash appears.
@@ -170,8 +170,8 @@ public sealed partial class MainWindow
         // vacations do not count the same day twice.
         PlannedValue.Text = person is null ? "—" : $"{App.Data.Vacations.Where(v => v.PersonId == person.Id && !v.IsArchived && v.Status == LeaveStatus.Planned).SelectMany(v => CalendarMath.DaysInYear(v, _year)).Distinct().Count()} дн.";
         var sickStats = person is null ? (Count:0,Days:0) : AbsenceMath.Statistics(App.Data.SickLeaves, person.Id, new DateOnly(_year,1,1), new DateOnly(_year,12,31));
-        SickValue.Text = person is null ? "—" : $"{sickStats.Item2} дн.";
-        SickHint.Text = $"Случаев за {_year}: {sickStats.Item1}";
+        SickValue.Text = person is null ? "—" : $"{sickStats.Days} дн.";
+        SickHint.Text = $"Случаев за {_year}: {sickStats.Count}";
         if (balance is not null) ToolTipService.SetToolTip(ProfileMetrics, string.Join("\n", balance.Warnings));
     }
 
@@ -233,8 +233,8 @@ public sealed partial class MainWindow
         {
             // Months fill the grid row by row. With 3 columns, month 5 lands in column (5-1)%3 = 1
             // and row (5-1)/3 = 1.
-            Grid.SetColumn(view.Item2, (month - 1) % columns);
-            Grid.SetRow(view.Item2, (month - 1) / columns);
+            Grid.SetColumn(view.View, (month - 1) % columns);
+            Grid.SetRow(view.View, (month - 1) / columns);
         }
         RecordPerformance("resize-layout", watch.Elapsed.TotalMilliseconds, 0);
     }
@@ -277,7 +277,7 @@ public sealed partial class MainWindow
     private void ResizeGrip_PointerEntered(object sender, PointerRoutedEventArgs e)
     {
         if (GripLine(sender) is { } line)
-            line.Background = (Brush)BrushFor(App.Settings.AccentColor);
+            line.Background = BrushFor(App.Settings.AccentColor);
         SetResizePointer(sender);
     }
     private void SetResizePointer(object sender)

@@ -10,19 +10,19 @@ namespace ZenleNor;
 /// </summary>
 public sealed class ResizeGrip : Grid
 {
-    private InputSystemCursor? _resize_cursor;
+    private InputSystemCursor? _resizeCursor;
 
     public ResizeGrip()
     {
         // Until SetResizeCursor is called the field is null, so hovering shows the default cursor.
-        PointerEntered += (_, _) => ProtectedCursor = _resize_cursor;
+        PointerEntered += (_, _) => ProtectedCursor = _resizeCursor;
         PointerExited += (_, _) => ProtectedCursor = null;
     }
 
     public void SetResizeCursor(InputSystemCursorShape shape)
     {
-        _resize_cursor = InputSystemCursor.Create(shape);
+        _resizeCursor = InputSystemCursor.Create(shape);
         // Also applied at once, so a pointer already over the grip sees the new shape.
-        ProtectedCursor = _resize_cursor;
+        ProtectedCursor = _resizeCursor;
     }
 }
