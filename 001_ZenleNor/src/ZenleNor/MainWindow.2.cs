@@ -42,7 +42,6 @@ public sealed partial class MainWindow
             return;
         }
         _cardOpen = true;
-        var loadedEmployee = person;
         var manager = AccessPolicy.CanManageEmployees(App.Data, Viewer, person.DepartmentId);
         var editable = AccessPolicy.CanEditVacation(App.Data, Viewer, person);
         var previousFocus = FocusManager.GetFocusedElement(Root.XamlRoot) as Control;
@@ -50,7 +49,7 @@ public sealed partial class MainWindow
         var overlay = new Grid { Background = BrushFor(App.Settings.AccentColor), Padding = new Thickness(30) };
         // Records each root child together with its current visibility so Close can restore
         // exactly what was visible before, instead of making everything visible.
-        var underlying = Root.Children.OfType<UIElement>().Select(c => (c, c.Visibility)).ToArray();
+        var underlying = Root.Children.Select(c => (c, c.Visibility)).ToArray();
         // Close is the single teardown path for the Close button, Escape and "Показать в
         // календаре". It clears the _closeEmployeeCard hook, removes the overlay, restores the
         // underlying visibility and focus, then completes the task that ShowEmployeeCard awaits.
@@ -108,7 +107,7 @@ public sealed partial class MainWindow
                 // Re-entry reopens the card for the same employee, so every successful action
                 // rebuilds the card from fresh data. It only works once Close has run and cleared
                 // _cardOpen; otherwise the guard at the top returns immediately.
-                await ShowEmployeeCard(loadedEmployee);
+                await ShowEmployeeCard(person);
             }
             catch (Exception ex)
             {

@@ -89,22 +89,22 @@ public sealed partial class MainWindow : Window
             // Without a year, the statistics span DateOnly.MinValue to MaxValue, i.e. all of the
             // person's sick leaves.
             var (count, days) = AbsenceMath.Statistics(App.Data.SickLeaves, person.Id, filter.year.HasValue ? new DateOnly(filter.year.Value, 1, 1) : DateOnly.MinValue, filter.year.HasValue ? new DateOnly(filter.year.Value, 12, 31) : DateOnly.MaxValue);
-            sickRows.Children.Add(MainWindow.Label($"Случаев: {count} · календарных дней: {days}"));
+            sickRows.Children.Add(Label($"Случаев: {count} · календарных дней: {days}"));
             // Newest sick leave first. The filter is the same overlap rule as the vacation list.
             foreach (var sick in App.Data.SickLeaves.Where(filter.Matches).OrderByDescending(s => s.From))
             {
                 var row = new SickLeaveRow();
                 row.filter = filter;
                 row.sick = sick;
-                sickRows.Children.Add(MainWindow.Label($"{row.sick.From:dd.MM.yyyy} — {row.sick.To:dd.MM.yyyy} · {row.sick.CalendarDays} дн. {(row.sick.IsArchived ? "Архив" : "")}\n{row.sick.Note}"));
+                sickRows.Children.Add(Label($"{row.sick.From:dd.MM.yyyy} — {row.sick.To:dd.MM.yyyy} · {row.sick.CalendarDays} дн. {(row.sick.IsArchived ? "Архив" : "")}\n{row.sick.Note}"));
                 // On a read-only card the rows are listed without edit or delete buttons.
                 if (!editable)
                 {
                     continue;
                 }
 
-                sickRows.Children.Add(MainWindow.ActionButton("Изменить больничный", row.Edit));
-                sickRows.Children.Add(MainWindow.ActionButton("Удалить больничный…", row.Delete));
+                sickRows.Children.Add(ActionButton("Изменить больничный", row.Edit));
+                sickRows.Children.Add(ActionButton("Удалить больничный…", row.Delete));
             }
         }
 

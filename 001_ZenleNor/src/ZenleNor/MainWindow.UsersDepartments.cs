@@ -41,7 +41,7 @@ public sealed partial class MainWindow
         App.Data.Departments.Add(department);
         App.Changed(null, "Создано подразделение", department.Name);
     }
-    private async void EditDepartment(object s, RoutedEventArgs e)
+    private async void EditDepartment(object sender, RoutedEventArgs e)
     {
         if (_departmentFilter is null || _readOnly) return;
         var department = App.Data.Departments.First(d => d.Id == _departmentFilter);
