@@ -58,8 +58,8 @@ public sealed partial class MainWindow
 
     /// <summary>
     /// The employee card: an overlay over the window with five tabs, open until Close, Escape or an
-    /// action closes it; an action opens it again (EmployeeCard.Run). Viewers who may not edit see the
-    /// fields disabled.
+    /// action closes it; an action opens it again (EmployeeCard.Run). Viewers who may not edit see
+    /// the fields disabled.
     /// </summary>
     private Task ShowEmployeeAsync(Employee person)
     {
