@@ -256,10 +256,6 @@ public sealed partial class MainWindow : Window
     {
         public Vacation leave;
         public EmployeeCard card;
-        public VacationRow()
-        {
-        }
-
         internal void Edit()
         {
             card.Run(EditAsync);
@@ -356,10 +352,6 @@ public sealed partial class MainWindow : Window
     {
         public int? year;
         public EmployeeCard card;
-        public SickLeaveFilter()
-        {
-        }
-
         internal bool Matches(SickLeave s)
         {
             if (s.PersonId == card.person.Id)
